@@ -32,7 +32,7 @@ namespace Telreria.WCP.Filter
             if (ll != "" && !int.TryParse(ll, out i))
             {
                 BasicLogger.LogLevels new_ll = BasicLogger.LogLevelFromString(ll);
-                if (new_ll != BasicLogger.LogLevels.None)
+                if (new_ll != BasicLogger.LogLevels.Unspecified)
                     BasicLogger.CurrentLogLevel = new_ll;
             }
 
@@ -60,7 +60,7 @@ namespace Telreria.WCP.Filter
 
             // get logging level, etc.
             RetrieveLogLevel();
-            logger.Log("Version " + Telreria.WindowsCredentialProvider.Consts.Version + " - " + "Unsafe.Add", BasicLogger.LogLevels.Trace);
+            logger.Log("Version " + Telreria.Consts.Version + " - " + "Unsafe.Add", BasicLogger.LogLevels.Trace);
 
             logger.LogMethodCall(BasicLogger.LogLevels.Trace);
 
