@@ -375,6 +375,11 @@ namespace Telreria
 			public int FromDomainId;
 			public int ToDomainId;
 		}
+		public class LastChangeResult
+		{
+			public int MinutesSinceLastChange;
+			public DateTime TechIDHostLastChangeDateTime;
+		}
 		public class DomainCall
 		{
 			public int DomainCallId;
