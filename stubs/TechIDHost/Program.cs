@@ -3,7 +3,8 @@
 // (001 GetEnrolled.g.cs), HttpHelper and the setup's Installer call. Posted data is kept in memory per
 // ClientGuid and DomainGuid; what the real server holds from its portal (techs and their public keys,
 // client options, images, word list, releases, the Azure primary key) is read from a data folder.
-// A request whose ClientGuid is not the data folder's gets 401. Request signatures are not checked.
+// A request whose ClientGuid is not the data folder's gets 401 (time, images and releases are public).
+// Request signatures are not checked.
 //
 //   dotnet TechIDHost.Stub.dll --port 5099 --data stubs/TechIDHost/data
 //
@@ -47,11 +48,12 @@ IResult Ok(string message = "Success") => Results.Json(new JsonObject { ["Succes
 IResult Fail(string message) => Results.Json(new JsonObject { ["Success"] = false, ["Status"] = "Fail", ["Message"] = message });
 JsonArray Techs() => (JsonArray)ReadData("techs.json") ?? new JsonArray();
 
-// Every call carries the ClientGuid; the portal knows only the data folder's.
+// Every call but the public ones (time, images, releases) carries the ClientGuid; the portal knows
+// only the data folder's.
 app.Use(async (c, next) =>
 {
-    if (!c.Request.Path.StartsWithSegments("/stub") && !c.Request.Path.StartsWithSegments("/management")
-        && !c.Request.Path.StartsWithSegments("/release") && !string.Equals(c.Request.Query["ClientGuid"], clientGuid, StringComparison.OrdinalIgnoreCase))
+    if (!new[] { "/stub", "/management", "/release", "/tech/image" }.Any(p => c.Request.Path.StartsWithSegments(p))
+        && !string.Equals(c.Request.Query["ClientGuid"], clientGuid, StringComparison.OrdinalIgnoreCase))
     {
         c.Response.StatusCode = 401;
         await c.Response.WriteAsync("Unknown ClientGuid");

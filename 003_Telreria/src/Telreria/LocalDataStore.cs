@@ -21,8 +21,8 @@ namespace Telreria
         public static void SetBaseCategory(string name)
         {
             // Keeps the trailing backslash of the root, so SetBaseCategory("Login") gives
-            // "...TechIdentityManager\Login".
-            RegistryLocation = TopRegistryLocation + name;
+            // "...TechIdentityManager\Login"; the root itself ("") is named without it, as at start.
+            RegistryLocation = (TopRegistryLocation + name).TrimEnd('\\');
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace Telreria
             int slen = TopRegistryLocation.Length;
             if (TopRegistryLocation.EndsWith("\\")) slen--;
 
-            var r = TopRegistryLocation + (category != "" ? "\\" + category : "");
+            var r = TopRegistryLocation.Substring(0, slen) + (category != "" ? "\\" + category : "");
 
             Registry.SetValue(r, name, value, RegistryValueKind.String);
         }
@@ -208,7 +208,7 @@ namespace Telreria
 
             // Ignores the current base category and resolves from the product root, using the same
             // upward search.
-            var reg = TopRegistryLocation + (category != "" ? "\\" + category : "");
+            var reg = TopRegistryLocation.Substring(0, slen) + (category != "" ? "\\" + category : "");
 
             var result = Registry.GetValue(reg, name, null);
 

@@ -79,7 +79,11 @@ namespace Telreria.Shared
 			var security = new PipeSecurity();
 			using (var current = WindowsIdentity.GetCurrent())
 			{
-				security.AddAccessRule(new PipeAccessRule(current.User, PipeAccessRights.FullControl, AccessControlType.Allow));
+				SecurityIdentifier user;
+				// Where the platform has no Windows accounts (Mono) there is no ACL to build; such a
+				// pipe is open to the machine's users.
+				try { user = current.User; } catch (NotImplementedException) { return null; }
+				security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl, AccessControlType.Allow));
 			}
 			security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
 				PipeAccessRights.FullControl, AccessControlType.Allow));

@@ -265,7 +265,7 @@ namespace DomainService.Shared.WCP {
 
             // Reached for every non-S_OK result, including the TRUST_E_NOSIGNATURE case that
             // continues to catalog mode.
-            ServiceWelvaTec.Log($"file verify for {filePath} - {Consts.ToHex(embeddedResult.HResult)}", BasicLogger.LogLevels.Info);
+            ServiceTechIDAgent.Log($"file verify for {filePath} - {Consts.ToHex(embeddedResult.HResult)}", BasicLogger.LogLevels.Info);
 
             // 2. Catalog signature (no embedded signature)
             if (embeddedResult.HResult != TRUST_E_NOSIGNATURE) {
@@ -281,7 +281,7 @@ namespace DomainService.Shared.WCP {
             }
 
             WinTrustResult catResult = VerifyCatalogMode(filePath, allowNetwork);
-            ServiceWelvaTec.Log($"catalog verify for {filePath} - {Consts.ToHex(catResult.HResult)}", BasicLogger.LogLevels.Info);
+            ServiceTechIDAgent.Log($"catalog verify for {filePath} - {Consts.ToHex(catResult.HResult)}", BasicLogger.LogLevels.Info);
             // Catalog mode reports trust only on S_OK. The caller can tell the two paths apart
             // through EmbeddedSigned / CatalogSigned.
             catResult.IsTrusted = catResult.HResult == S_OK;
