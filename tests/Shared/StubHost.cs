@@ -18,6 +18,18 @@ namespace TestSupport
 
         public StubHost() : this(null) { }
 
+        /// <summary>Copies the sample data folder to target, for a test to change.</summary>
+        public static string CopySampleData(string target)
+        {
+            foreach (string file in Directory.GetFiles(SampleData, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, file.Substring(SampleData.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            return target;
+        }
+
         /// <summary>A stand-in that reads another data folder.</summary>
         public static StubHost WithData(string dataFolder) => new StubHost(dataFolder);
 

@@ -73,7 +73,7 @@ namespace Agent.Windows
             }
             File.Delete(archive);
 
-            string exe = Path.Combine(folder, name + ".exe");
+            string exe = Path.GetFullPath(Path.Combine(folder, name + ".exe"));
             ServiceTechIDAgent.Log("Handing over to " + exe + " update", BasicLogger.LogLevels.Info);
             Process.Start(new ProcessStartInfo(exe, "update") { UseShellExecute = false, WorkingDirectory = folder });
             if (force_update_and_exit) Environment.Exit(0);
