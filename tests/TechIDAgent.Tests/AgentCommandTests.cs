@@ -135,13 +135,12 @@ namespace TechIDAgent.Tests
         public void CredProviderRegistersWhatTheOptionsAsk()
         {
             agent.Run(enroll + " dorriria credprovider");
-            var registered = Show(agent)["Options for DorriRia"];
-            bool elevateBuilt = File.Exists(Path.Combine(Path.GetDirectoryName(agent.Exe), "DorriRia.Windows.dll"));
-            Assert.Equal(elevateBuilt ? "yes" : "no", (string)registered["Elevate provider registered"]);
+            Assert.Equal("yes", (string)Show(agent)["Options for DorriRia"]["Elevate provider registered"]);
             Assert.True(Directory.Exists(Path.Combine(agent.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion",
                 "authentication", "credential provider filters", "{df9eb5ba-c8f9-4fbb-a553-66fb09f4bc4e}")));
 
             agent.Run("nodorriria credprovider");
+            Assert.Equal("no", (string)Show(agent)["Options for DorriRia"]["Elevate provider registered"]);
             Assert.False(Directory.Exists(Path.Combine(agent.Registry, "LocalMachine", "software", "microsoft", "windows", "currentversion",
                 "authentication", "credential provider filters", "{df9eb5ba-c8f9-4fbb-a553-66fb09f4bc4e}")));
         }

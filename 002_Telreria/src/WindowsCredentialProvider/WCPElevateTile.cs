@@ -341,7 +341,7 @@ namespace Telreria.WindowsCredentialProvider
                 Marshal.AddRef(Marshal.GetIUnknownForObject(pcpce));
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int UnAdvise()
@@ -354,7 +354,7 @@ namespace Telreria.WindowsCredentialProvider
                 credentialProviderCredentialEvents = null;
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -381,7 +381,7 @@ namespace Telreria.WindowsCredentialProvider
             }
 
             Log.LogParameter(nameof(pbAutoLogon), pbAutoLogon);
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int SetDeselected()
@@ -390,7 +390,7 @@ namespace Telreria.WindowsCredentialProvider
 
             IsSelected = false;
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -433,7 +433,7 @@ namespace Telreria.WindowsCredentialProvider
                 }
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -459,7 +459,7 @@ namespace Telreria.WindowsCredentialProvider
 
             Log.LogParameter(nameof(ppsz), ppsz);
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace Telreria.WindowsCredentialProvider
                 this.FieldStringValues[dwFieldID] = psz;
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetCheckboxValue(uint dwFieldID,
@@ -520,7 +520,7 @@ namespace Telreria.WindowsCredentialProvider
             Log.LogParameter(nameof(pbChecked), pbChecked);
             Log.LogParameter(nameof(ppszLabel), ppszLabel);
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
         public int SetCheckboxValue(uint dwFieldID,
                             int bChecked)
@@ -529,15 +529,15 @@ namespace Telreria.WindowsCredentialProvider
             Log.LogParameter(nameof(dwFieldID), dwFieldID);
             Log.LogParameter(nameof(bChecked), bChecked);
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
         /// The status blocks below are checked in sequence against currentRequest.
         /// SendAndCheckRequest may change that status in between, so a call that sends the initial
-        /// request can fall into the pending, approved or denied block in the same pass. Any path
-        /// that reaches the end returns CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt
-        /// open.
+        /// request can fall into the approved or denied block in the same pass; while the answer is
+        /// still outstanding, the send returns its wait text with S_OK. Any path that reaches the
+        /// end returns CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt open.
         /// </summary>
         public int GetSerialization(out _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr,
                             out _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs,
@@ -564,6 +564,7 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Request sent, please wait...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
+                    if (!IsAnswered()) return HResultValues.S_OK;
                 }
 
 
@@ -576,6 +577,7 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Still waiting for response...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
+                    if (!IsAnswered()) return HResultValues.S_OK;
                 }
 
                 if (this.currentRequest?.Status == Consts.ElevateRequestStatus.approved)
@@ -593,7 +595,7 @@ namespace Telreria.WindowsCredentialProvider
                         pcpcs = default;
                         ppszOptionalStatusText = "Credentials not supplied after approval.";
                         pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
 
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
@@ -641,13 +643,13 @@ namespace Telreria.WindowsCredentialProvider
                             // packed credentials.
                             RetrieveNegotiateAuthPackage(out var authPackage);
                             pcpcs.ulAuthenticationPackage = authPackage;
-                            return HRESULT.S_OK;
+                            return HResultValues.S_OK;
                         }
 
                         Log.Log("Failed to pack credentials", BasicLogger.LogLevels.Unspecified);
                         ppszOptionalStatusText = "Failed to pack credentials";
                         pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                        return HRESULT.E_FAIL;
+                        return HResultValues.E_FAIL;
                     }
                 }
 
@@ -661,7 +663,7 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Your request was denied.";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                    return HRESULT.S_OK;
+                    return HResultValues.S_OK;
                 }
             }
             catch(Exception ex)
@@ -673,8 +675,11 @@ namespace Telreria.WindowsCredentialProvider
             pcpcs = default;
             ppszOptionalStatusText = string.Empty;
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
+
+        private bool IsAnswered() => this.currentRequest?.Status == Consts.ElevateRequestStatus.approved
+            || this.currentRequest?.Status == Consts.ElevateRequestStatus.denied;
 
         /// <summary>
         /// LogonUI only calls this after GetSerialization has returned S_OK and a logon has been
@@ -690,7 +695,7 @@ namespace Telreria.WindowsCredentialProvider
 
             ppszOptionalStatusText = string.Empty;
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         /// <summary>
@@ -792,7 +797,7 @@ namespace Telreria.WindowsCredentialProvider
             // else.
             if (phbmp == IntPtr.Zero)
             {
-                return HRESULT.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
 
             if (dwFieldID != IndexTileImage)
@@ -801,7 +806,7 @@ namespace Telreria.WindowsCredentialProvider
                 // uninitialised handle.
                 Marshal.WriteIntPtr(phbmp, IntPtr.Zero);
 
-                return HRESULT.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
 
             int rc;
@@ -813,7 +818,7 @@ namespace Telreria.WindowsCredentialProvider
 
                     Marshal.WriteIntPtr(phbmp, tileIcon);
 
-                    rc = HRESULT.S_OK;
+                    rc = HResultValues.S_OK;
                 }
                 catch (Exception ex)
                 {
@@ -821,12 +826,12 @@ namespace Telreria.WindowsCredentialProvider
 
                     Marshal.WriteIntPtr(phbmp, IntPtr.Zero);
 
-                    rc = HRESULT.E_FAIL;
+                    rc = HResultValues.E_FAIL;
                 }
             }
             else
             {
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
 
 
@@ -851,13 +856,13 @@ namespace Telreria.WindowsCredentialProvider
             }
 
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int SetComboBoxSelectedValue(uint dwFieldID,
                                     uint dwSelectedItem)
         {
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueAt(uint dwFieldID,
@@ -865,7 +870,7 @@ namespace Telreria.WindowsCredentialProvider
                               out string ppszItem)
         {
             ppszItem = string.Empty;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueCount(uint dwFieldID,
@@ -874,7 +879,7 @@ namespace Telreria.WindowsCredentialProvider
         {
             pcItems = 0;
             pdwSelectedItem = 0;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetSubmitButtonValue(uint dwFieldID,
@@ -889,14 +894,14 @@ namespace Telreria.WindowsCredentialProvider
                 pdwAdjacentTo = IndexReason;
                 Log.LogParameter(nameof(pdwAdjacentTo), pdwAdjacentTo);
 
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 pdwAdjacentTo = 0;
                 Log.LogParameter(nameof(pdwAdjacentTo), pdwAdjacentTo);
 
-                return HRESULT.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
         }
     }

@@ -8,7 +8,6 @@ namespace CredentialProvider.Interop {
   [ComImport]
   [Guid("D27C3481-5A1C-45B2-8AAA-C20EBBE8229E")]
   [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-  [TypeIdentifier]
   // Credential provider "main" interface.
   public interface ICredentialProvider {
     // From ICredentialProvider
@@ -59,7 +58,6 @@ namespace CredentialProvider.Interop {
   // Pack(4) doesn't fulfill struct sizes, so using Pack(8) instead
   // 64 bits is not 4 aligned!
   // https://learn.microsoft.com/en-us/windows/win32/debug/pe-format
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION")]
   [StructLayout(LayoutKind.Sequential, Pack = 8)]
   public struct _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION {
     public uint ulAuthenticationPackage; // ULONG - uint = UINT32 = 32 bits
@@ -68,7 +66,6 @@ namespace CredentialProvider.Interop {
     public IntPtr rgbSerialization; // pointer into data structure has arbitrary size (32/64 bits)
   }
 
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR")]
   [StructLayout(LayoutKind.Sequential, Pack = 8)]
   public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR {
     public uint dwFieldID; // uint = UINT32 = 32 bits
@@ -82,7 +79,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-_cpfis
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE")]
   public enum _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE {
     CPFIS_NONE,
     CPFIS_READONLY,
@@ -91,7 +87,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-_cpfs
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_FIELD_STATE")]
   public enum _CREDENTIAL_PROVIDER_FIELD_STATE {
     CPFS_HIDDEN,
     CPFS_DISPLAY_IN_SELECTED_TILE,
@@ -100,7 +95,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-_cpft
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_FIELD_TYPE")]
   public enum _CREDENTIAL_PROVIDER_FIELD_TYPE {
     CPFT_INVALID,
     CPFT_LARGE_TEXT,
@@ -115,7 +109,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-credential_provider_get_serialization_response
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE")]
   public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE {
     CPGSR_NO_CREDENTIAL_NOT_FINISHED,
     CPGSR_NO_CREDENTIAL_FINISHED,
@@ -124,7 +117,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-credential_provider_status_icon
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_STATUS_ICON")]
   public enum _CREDENTIAL_PROVIDER_STATUS_ICON {
     CPSI_NONE,
     CPSI_ERROR,
@@ -133,7 +125,6 @@ namespace CredentialProvider.Interop {
   }
 
   // Reference (limited): https://learn.microsoft.com/en-us/windows/win32/api/credentialprovider/ne-credentialprovider-_cpus
-  [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredentialProvider.Interop._CREDENTIAL_PROVIDER_USAGE_SCENARIO")]
   public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO {
     CPUS_INVALID,
     CPUS_LOGON,
@@ -148,7 +139,6 @@ namespace CredentialProvider.Interop {
   [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIUnknown)]
   [Guid(
       "63913a93-40c1-481a-818d-4072ff8c70cc") /* __uuidof(ICredentialProviderCredential); For Managed; */]
-  [TypeIdentifier]
   public interface ICredentialProviderCredential {
     [PreserveSig]
     [return: MarshalAs(UnmanagedType.Error)]
