@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -17,20 +16,15 @@ namespace DorriRia.Tests
         const uint IndexReason = 2, IndexRequest = 4, IndexFeedbackText = 5;
         readonly StubHost stub;
         readonly AgentMachine agent = new AgentMachine();
-        readonly Process service;
 
         public TileRequestTests(StubHost stub)
         {
             this.stub = stub;
             agent.Run($"clientguid {StubHost.SampleClientGuid} host {stub.Address} hourtorun {(DateTime.Now.Hour + 5) % 24}");
-            service = Process.Start(agent.StartInfo("mono-service", $"--no-daemon -l:\"{Path.Combine(agent.Folder, "service.lock")}\" \"{agent.Exe}\""));
+            agent.StartService();
         }
 
-        public void Dispose()
-        {
-            try { service.Kill(); service.WaitForExit(5000); } catch { }
-            agent.Dispose();
-        }
+        public void Dispose() => agent.Dispose();
 
         static WCPElevateTile NewTile(string reason)
         {

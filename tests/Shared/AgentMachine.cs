@@ -16,7 +16,13 @@ namespace TestSupport
         public string Registry => Path.Combine(Folder, "registry");
         public string AccountsFile => Path.Combine(Folder, "accounts.txt");
 
+        Process service;
+
         public AgentMachine() { Directory.CreateDirectory(Folder); }
+
+        /// <summary>Runs the agent as the service TechIDAgent, hosted by mono-service, until Dispose.</summary>
+        public void StartService() =>
+            service = Process.Start(StartInfo("mono-service", $"--no-daemon -l:\"{Path.Combine(Folder, "service.lock")}\" \"{Exe}\""));
 
         public ProcessStartInfo StartInfo(string file, string arguments)
         {
@@ -54,6 +60,7 @@ namespace TestSupport
 
         public void Dispose()
         {
+            try { service?.Kill(); service?.WaitForExit(5000); } catch { }
             try { Directory.Delete(Folder, true); } catch { }
         }
     }

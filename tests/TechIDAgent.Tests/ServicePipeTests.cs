@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -15,20 +14,15 @@ namespace TechIDAgent.Tests
     {
         readonly StubHost stub;
         readonly AgentMachine agent = new AgentMachine();
-        readonly Process service;
 
         public ServicePipeTests(StubHost stub)
         {
             this.stub = stub;
             agent.Run($"clientguid {StubHost.SampleClientGuid} host {stub.Address} hourtorun {(DateTime.Now.Hour + 5) % 24}");
-            service = Process.Start(agent.StartInfo("mono-service", $"--no-daemon -l:\"{Path.Combine(agent.Folder, "service.lock")}\" \"{agent.Exe}\""));
+            agent.StartService();
         }
 
-        public void Dispose()
-        {
-            try { service.Kill(); service.WaitForExit(5000); } catch { }
-            agent.Dispose();
-        }
+        public void Dispose() => agent.Dispose();
 
         static T Eventually<T>(Func<T> ask, Func<T, bool> done, int seconds = 60)
         {

@@ -13,7 +13,7 @@ public partial class AdvancedControl : AbstractOptionsTab
 	/// Shows Yes/No and passes doupdate or donotupdate; WithPreInstalledState(true) sets the state
 	/// taken for an already installed agent.
 	/// </summary>
-	public ToggleOption AutoUpdate { get; } = new(
+	public ToggleOption AutoUpdate { get; } = new ToggleOption(
 		"Automatically Update",
 		new CommandLineAction("Yes", "doupdate"),
 		new CommandLineAction("No", "donotupdate"),

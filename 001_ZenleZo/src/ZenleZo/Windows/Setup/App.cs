@@ -19,7 +19,7 @@ namespace ZenleZo.Windows.Setup {
         public const int ThemeDictionaryIndex = 1;
         
         // Process-wide log; unhandled exceptions and console output are written here.
-        public static Telreria.RunLog Log { get; } = new Telreria.RunLog();
+        public static RunLog Log { get; } = new RunLog();
         
         private bool _contentLoaded;
         

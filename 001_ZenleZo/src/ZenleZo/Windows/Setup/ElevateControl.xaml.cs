@@ -11,17 +11,17 @@ public partial class ElevateControl : AbstractOptionsTab
 	/// Category switch for this tab; IsCategoryEnabled in the base class reads and writes its
 	/// State.
 	/// </summary>
-	public CategoryToggleOption DorriRia { get; } = new(
+	public CategoryToggleOption DorriRia { get; } = new CategoryToggleOption(
 		nameof(DorriRia),
 		new CommandLineAction("Enabled", "dorriria"),
 		new CommandLineAction("Disabled", "nodorriria")
 	).WithPreInstalledState(false);
 
-	public ToggleOption RemoveLocalAdmin { get; } = new(
+	public ToggleOption RemoveLocalAdmin { get; } = new ToggleOption(
 		"Remove Local Administrators",
-		option1: new CommandLineAction("removelocaladmin"),
-		option2: new CommandLineAction("donotremovelocaladmin")
-	).WithLabels(label1: "Enabled", label2: "Disabled")
+		onCmd: new CommandLineAction("removelocaladmin"),
+		offCmd: new CommandLineAction("donotremovelocaladmin")
+	).WithLabels(on: "Enabled", off: "Disabled")
 	.WithPreInstalledState(true);
 
 

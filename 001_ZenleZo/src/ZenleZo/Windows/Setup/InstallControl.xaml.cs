@@ -26,6 +26,7 @@ public partial class InstallControl : AbstractOptionsTab
 		ClientGuid.ValueChanged += (_, _) => installModel.Update("ValidationMessage", nameof(InstallModel.CanInstall));
         
 		// The log closes itself through this callback, which hides the row.
+		LogViewer.DataContext = App.Log;
 		LogViewer.Initialize(() => IsLogVisible = false);
 		// Valid only for a GUID that parses and is not all zeros; an empty or blank field gives
 		// the message.

@@ -98,8 +98,8 @@ namespace ZenleZo.Windows.Setup
         /// <summary>
         /// Numeric restriction only. There is no minimum or maximum checked in this file.
         /// </summary>
-        public InputOption PasswordLength { get; } = new("Minimum Password Length", "passwordlength", inputRestriction: InputRestriction.Numeric);
-        public InputOption PasswordWordCount { get; } = new("Password Word Count", "passwordwordcount", inputRestriction: InputRestriction.Numeric);
+        public InputOption PasswordLength { get; } = new("Minimum Password Length", "passwordlength", inputKind: InputRestriction.Numeric);
+        public InputOption PasswordWordCount { get; } = new("Password Word Count", "passwordwordcount", inputKind: InputRestriction.Numeric);
 
 
     }

@@ -100,8 +100,8 @@ namespace ZenleZo.Windows.Setup
         public ToggleOption UseRandomPassword { get; } = new ToggleOption("Password Type to Use",
             new CommandLineAction("Random Characters", "userandompassword"),
             new CommandLineAction("Word List", "usewordlistpassword")).WithPreInstalledState(true);
-        public InputOption PasswordLength { get; } = new("Minimum Password Length", "passwordlength", inputRestriction: InputRestriction.Numeric);
-        public InputOption PasswordWordCount { get; } = new("Password Word Count", "passwordwordcount", inputRestriction: InputRestriction.Numeric);
+        public InputOption PasswordLength { get; } = new("Minimum Password Length", "passwordlength", inputKind: InputRestriction.Numeric);
+        public InputOption PasswordWordCount { get; } = new("Password Word Count", "passwordwordcount", inputKind: InputRestriction.Numeric);
 
         public InputOption OU { get; } = new("Organizational Unit", "ou",
             "The Active Directory Organizational Unit to hold accounts made by TechIDAgent.");

@@ -130,9 +130,7 @@ namespace ZenleZo.Windows.Setup
             get => isScriptVisible; set
             {
                 isScriptVisible = value;
-                // This raises the event with the field name, so bindings to IsScriptVisible are
-                // not notified by this line.
-                PropertyChanged?.Invoke(this, new(nameof(isScriptVisible)));
+                PropertyChanged?.Invoke(this, new(nameof(IsScriptVisible)));
             }
         } 
         public string ViewScriptButtonText => IsScriptVisible ? "HIDE SCRIPT" : "VIEW SCRIPT";

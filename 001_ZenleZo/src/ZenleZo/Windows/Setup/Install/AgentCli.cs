@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using Telreria;
 using LogLevels = Telreria.BasicLogger.LogLevels;
@@ -17,15 +18,15 @@ namespace ZenleZo.Windows.Setup.Install;
 
         private string? AgentExecutable;
         /// <summary>
-        /// Link to an already installed WelvaTec.exe in the path
+        /// Link to an already installed TechIDAgent.exe in the path
         /// </summary>
         /// <param name="path">The path to the existing installation</param>
         public void LinkToInstallation(string path)
         {
-            AgentExecutable = Path.Combine(path, "WelvaTec.exe");
+            AgentExecutable = Path.Combine(path, "TechIDAgent.exe");
         }
         /// <summary>
-        /// Run the WelvaTec install process.
+        /// Run the TechIDAgent install process.
         /// </summary>
         /// <param name="cmd">Launch arguments as string</param>
         /// <param name="quiet">Log to progress log, or supress?</param>
@@ -40,7 +41,7 @@ namespace ZenleZo.Windows.Setup.Install;
             if (AgentExecutable == null)
                 throw new InvalidOperationException("Cannot run Agent without attaching to an existing executable.");
             var displayStr = cmd.LogString;
-            Log($"  [cmd] WelvaTec.exe {displayStr}", LogLevels.Info);
+            Log($"  [cmd] TechIDAgent.exe {displayStr}", LogLevels.Info);
             // A dry run logs the command and returns exit code 0 after a short cancellable delay,
             // without starting a process.
             if (DryRun)
@@ -80,9 +81,8 @@ namespace ZenleZo.Windows.Setup.Install;
                 // A null line marks the end of the stream; it signals completion and is not
                 // recorded.
                 if (e.Data == null) { outClosed.TrySetResult(true); return; }
-                string output = $"[STDOUT] {e.Data}";
-                stdout.AppendLine(output);
-                if (!quiet) Log(output, LogLevels.Info);
+                stdout.AppendLine(e.Data);
+                if (!quiet) Log($"[STDOUT] {e.Data}", LogLevels.Info);
             };
             process.ErrorDataReceived += (_, e) =>
             {
@@ -122,7 +122,7 @@ namespace ZenleZo.Windows.Setup.Install;
 
             if (!result.Success)
             {
-                Log($"WelvaTec.exe {displayStr} exited with code {exitCode}",LogLevels.Error);
+                Log($"TechIDAgent.exe {displayStr} exited with code {exitCode}",LogLevels.Error);
                 if (throwOnError)
                     throw new AgentCliException(displayStr, exitCode, result.StdErr);
             }

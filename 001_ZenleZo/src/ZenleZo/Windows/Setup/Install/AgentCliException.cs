@@ -17,5 +17,13 @@ namespace ZenleZo.Windows.Setup.Install
         public int ExitCode { get; }
         public string Command { get; }
         public string StdErr { get; }
+
+        public AgentCliException(string command, int exitCode, string stdErr)
+            : base($"TechIDAgent.exe {command} exited with code {exitCode}: {stdErr}")
+        {
+            Command = command;
+            ExitCode = exitCode;
+            StdErr = stdErr;
+        }
     }
 }

@@ -25,10 +25,10 @@ public class InstallOptions
         cmds.ForEach(cmd =>
         {
             App.Log.Add($"Registering option: {cmd.Label}", Telreria.BasicLogger.LogLevels.Debug);
-            // Duplicates are detected by comparing each registered option with this option's
-            // ToString text, which throws on the first repeat and keeps the options added before
+            // Duplicates are detected by comparing each registered option's ToString text with
+            // this option's, which throws on the first repeat and keeps the options added before
             // it.
-            if (Commands.Any(cmd.ToString().Equals))
+            if (Commands.Any(other => other.ToString() == cmd.ToString()))
                 throw new ArgumentException($"Duplicate register of command-line argument '{cmd}'. If this is behavior desired, use a shared reference registered only once.");
             Commands.Add(cmd);
         });

@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
@@ -108,7 +109,7 @@ public class Installer
     {
         var settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        var result = await cli.RunAsync(new CommandLineAction("show"), forward: false, capture: true, ct);
+        var result = await cli.RunAsync(new CommandLineAction("show"), quiet: true, throwOnError: true, ct: ct);
         if (!result.Success || string.IsNullOrWhiteSpace(result.StdOut)) return settings;
 
         try
@@ -243,21 +244,21 @@ public class Installer
             {
                 Step($"Configuring {opt.Label}...", 1);
                 // Command results are not checked, so one failed option does not stop the install.
-                await cli.RunAsync(opt, forward: false, capture: true, ct);
+                await cli.RunAsync(opt, quiet: true, throwOnError: true, ct: ct);
             }
 
             Step("Installing the TechIDAgent service...", configSteps);
-            await cli.RunAsync(new CommandLineAction("install"), forward: false, capture: true, ct);
+            await cli.RunAsync(new CommandLineAction("install"), quiet: true, throwOnError: true, ct: ct);
             await Task.Delay(700, ct);
 
             Step("Starting the TechIDAgent service...", configSteps);
-            await cli.RunAsync(new CommandLineAction("start"), forward: false, capture: true, ct);
+            await cli.RunAsync(new CommandLineAction("start"), quiet: true, throwOnError: true, ct: ct);
             await Task.Delay(700, ct);
 
             Step("Done.", 1);
 
             //Verify that service is running
-            await cli.RunAsync(new CommandLineAction("show"), forward: false, capture: true, ct);
+            await cli.RunAsync(new CommandLineAction("show"), quiet: true, throwOnError: true, ct: ct);
         }
         catch (OperationCanceledException)
         {
@@ -296,7 +297,7 @@ public class Installer
         {
             // No token is passed, so the rollback still runs after the install token has been
             // cancelled.
-            await cli.RunAsync(new CommandLineAction("uninstall"), forward: false, capture: false);
+            await cli.RunAsync(new CommandLineAction("uninstall"), quiet: true, throwOnError: false);
         }
         catch
         {
@@ -339,10 +340,9 @@ public class Installer
             var json = Telreria.HttpHelper.DownloadString(releaseInfoUri);
             var releaseInfo = JsonSerializer.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
             Log($"Release info downloaded from host: {JsonSerializer.Serialize(releaseInfo, new JsonSerializerOptions { WriteIndented = true })}", Telreria.BasicLogger.LogLevels.Info);
-            // Both checks look up DownloadURL, so DownloadHash is never verified here. A missing
-            // hash surfaces as a KeyNotFoundException at the caller's indexer.
+            // A release without a download location or hash is refused here.
             if (!releaseInfo.TryGetValue("DownloadURL", out var downloadUrlObj) || string.IsNullOrWhiteSpace(downloadUrlObj.ToString()) ||
-                !releaseInfo.TryGetValue("DownloadURL", out var downloadHashObj) || string.IsNullOrWhiteSpace(downloadHashObj.ToString()))
+                !releaseInfo.TryGetValue("DownloadHash", out var downloadHashObj) || string.IsNullOrWhiteSpace(downloadHashObj.ToString()))
                 throw new InvalidDataException($"Release metadata from {releaseInfoUri} is missing required fields.");
 
             return releaseInfo;
