@@ -6,7 +6,7 @@
 // A request whose ClientGuid is not the data folder's gets 401 (time, images and releases are public).
 // Request signatures are not checked.
 //
-//   dotnet TechIDHost.Stub.dll --port 5099 --data stubs/TechIDHost/data
+//   dotnet TechIDHost.Stub.dll --port 5099 --data stubs/TechIDHost/data [--https-port 443 --cert-dir /tmp/azure-stub/tls]
 //
 // For checks, as a technician would act in the portal:
 //   GET  /stub/state                                   everything posted, per agent, and the elevate requests
@@ -22,7 +22,18 @@ var port = int.Parse(Arg("--port", "5099"));
 var data = Path.GetFullPath(Arg("--data", Path.Combine(AppContext.BaseDirectory, "data")));
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+builder.WebHost.ConfigureKestrel(k =>
+{
+    k.Listen(System.Net.IPAddress.Loopback, port);
+    // --https-port N --cert-dir DIR: also HTTPS, for the address the code names (stubs/entra-setup.sh).
+    if (Arg("--https-port", "") is var httpsPort && httpsPort != "")
+    {
+        string dir = Arg("--cert-dir", "/tmp/azure-stub/tls");
+        var pem = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(Path.Combine(dir, "cert.pem"), Path.Combine(dir, "key.pem"));
+        k.Listen(System.Net.IPAddress.Loopback, int.Parse(httpsPort), listen => listen.UseHttps(
+            System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pem.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12), null)));
+    }
+});
 var app = builder.Build();
 
 JsonNode ReadData(string file) => File.Exists(Path.Combine(data, file)) ? JsonNode.Parse(File.ReadAllText(Path.Combine(data, file))) : null;

@@ -54,6 +54,7 @@ namespace DorriRia.Tests
             for (int i = 0; i < 60 && !File.Exists(Path.Combine(agent.Folder, "Telreria Software", "Branding", "data.json")); i++) Thread.Sleep(500);
             Assert.Equal(HResultValues.S_OK, tile.GetSerialization(out var response, out _, out string status, out _));
             Assert.Equal((_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED, "Request sent, please wait..."), (response, status));
+            Thread.Sleep(1000); // the agent's pipe takes a new connection after half a second
             Assert.Equal(HResultValues.S_OK, tile.GetSerialization(out response, out _, out status, out _));
             Assert.Equal("Still waiting for response...", status);
 

@@ -31,9 +31,9 @@ namespace TestSupport
         }
 
         /// <summary>A stand-in that reads another data folder.</summary>
-        public static StubHost WithData(string dataFolder) => new StubHost(dataFolder);
+        public static StubHost WithData(string dataFolder, string moreArguments = "") => new StubHost(dataFolder, moreArguments);
 
-        StubHost(string dataFolder)
+        StubHost(string dataFolder, string moreArguments = "")
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -41,7 +41,7 @@ namespace TestSupport
             listener.Stop();
             Address = "http://127.0.0.1:" + port + "/";
             string dll = Path.Combine(RepoRoot, "stubs", "TechIDHost", "bin", "Debug", "TechIDHost.Stub.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{dataFolder ?? SampleData}\"")
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --data \"{dataFolder ?? SampleData}\" {moreArguments}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -49,7 +49,7 @@ namespace TestSupport
             for (int i = 0; i < 100; i++)
             {
                 try { Get("management/time"); return; }
-                catch (WebException) { Thread.Sleep(200); }
+                catch (Exception e) when (e is WebException || e is System.Net.Http.HttpRequestException) { Thread.Sleep(200); }
             }
             throw new Exception("TechIDHost stand-in did not start");
         }

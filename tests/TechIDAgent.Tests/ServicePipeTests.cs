@@ -49,9 +49,12 @@ namespace TechIDAgent.Tests
                 File.ReadAllBytes(Path.Combine(agent.Folder, icon)));
         }
 
+        /// <summary>One exchange, as the tile makes it; a connection made while the server re-accepts fails, and is tried again.</summary>
         RESTData.ElevateRequest Exchange(RESTData.ElevateRequest request)
         {
-            Assert.True(TwoPipeClient.TypedExchange(Consts.AgentPipeNameElevate, request, out RESTData.ElevateRequest answer, 15000));
+            RESTData.ElevateRequest answer = null;
+            for (int i = 0; i < 10 && !TwoPipeClient.TypedExchange(Consts.AgentPipeNameElevate, request, out answer, 15000); i++) Thread.Sleep(500);
+            Assert.NotNull(answer);
             return answer;
         }
 

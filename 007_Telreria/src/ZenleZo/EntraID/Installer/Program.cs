@@ -151,7 +151,9 @@ namespace ZenleZo.EntraID.Installer
                     ClientGuid = File.ReadAllText(file).Trim();
                 }
 
-                //ClientGuid
+                //ClientGuid, asked until it is a valid one
+                while (true)
+                {
                 Console.Write("Enter your ClientGuid (default: " + ClientGuid + "):");
                 string? ClientGuid_Users_Input = Console.ReadLine();
 
@@ -172,10 +174,12 @@ namespace ZenleZo.EntraID.Installer
                 if (!Guid.TryParse(ClientGuid_Users_Input, out userClientGuid))
                 {
                     Console.WriteLine("Invalid ClientGuid");
-                    return;
+                    continue;
                 }
 
                 ClientGuid = ClientGuid_Users_Input;
+                break;
+                }
 
                 var directory = Path.GetDirectoryName(file);
                 if (directory == null)
@@ -309,15 +313,11 @@ namespace ZenleZo.EntraID.Installer
 
             Console.WriteLine("Reading existing setup...");
             GraphServiceClient graphClient_update = new GraphServiceClient(
-                new DelegateAuthenticationProvider(requestMessage =>
-                {
-                    requestMessage.Headers.Authorization = new AuthenticationHeaderValue("bearer", AzureToken);
-                    return Task.CompletedTask;
-                }));
-            graphClient_update.BaseUrl = AzureURLBase + "v1.0/";
+                new HttpClient { DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("bearer", AzureToken) } },
+                baseUrl: AzureURLBase + "v1.0/");
 
-            var orgs = await graphClient_update.Organization.Request().GetAsync();
-            var TenantID_update = orgs.CurrentPage[0].Id.ToString();
+            var orgs = await graphClient_update.Organization.GetAsync();
+            var TenantID_update = orgs.Value[0].Id.ToString();
             // The tenant ID is the fallback DomainGuid. A ZenleZo.DomainGuid app setting
             // found below overrides it.
             techIDHost.DomainGuid = Guid.Parse(TenantID_update);
@@ -486,13 +486,9 @@ namespace ZenleZo.EntraID.Installer
             var domainrsa = new Telreria.RSA();
             domainrsa.CreateKey(2048);
             var graphClient = new GraphServiceClient(
-                AzureURLBase + "v1.0/",
-                new DelegateAuthenticationProvider(requestMessage =>
-                {
-                    requestMessage.Headers.Authorization = new AuthenticationHeaderValue("bearer", AzureToken);
-                    return Task.CompletedTask;
-                }));
-            var domains = await graphClient.Domains.Request().GetAsync();
+                new HttpClient { DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("bearer", AzureToken) } },
+                baseUrl: AzureURLBase + "v1.0/");
+            var domains = (await graphClient.Domains.GetAsync()).Value;
             Console.WriteLine("Possible domains:");
             string DomainName_Shortest = "";
             foreach (var domain in domains)
@@ -535,10 +531,10 @@ namespace ZenleZo.EntraID.Installer
                 return;
             }
 
-            var orgs = await graphClient.Organization.Request().GetAsync();
+            var orgs = await graphClient.Organization.GetAsync();
             // Only the first organization on the page is used as the tenant.
-            var TenantID = orgs.CurrentPage[0].Id.ToString();
-            var TenantDisplayName = orgs.CurrentPage[0].DisplayName.ToString();
+            var TenantID = orgs.Value[0].Id.ToString();
+            var TenantDisplayName = orgs.Value[0].DisplayName.ToString();
 
             // The default instance uses the tenant ID as its DomainGuid. A named instance gets a
             // fresh GUID so several agents in one tenant do not share an ID.
