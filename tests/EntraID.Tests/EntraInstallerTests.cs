@@ -24,10 +24,12 @@ namespace EntraID.Tests
             azure = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{Path.Combine(StubHost.RepoRoot, "stubs", "Azure", "data.json")}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
             Az("login");
             Token = (string)JsonNode.Parse(Az("account get-access-token --resource https://graph.microsoft.com/"))!["accessToken"]!;
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < 100; i++)
             {
                 try { Graph("stub/state"); return; } catch (HttpRequestException) { Thread.Sleep(200); }
             }
+            Dispose();
+            throw new Exception("Graph and ARM stand-in did not start");
         }
 
         public static string Az(string arguments)
@@ -41,7 +43,7 @@ namespace EntraID.Tests
         public string Graph(string path)
         {
             using var http = new HttpClient();
-            return http.GetStringAsync("https://graph.microsoft.com/" + path).Result;
+            return http.GetStringAsync("https://graph.microsoft.com/" + path).GetAwaiter().GetResult();
         }
 
         public void Dispose()

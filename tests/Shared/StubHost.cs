@@ -51,6 +51,7 @@ namespace TestSupport
                 try { Get("management/time"); return; }
                 catch (Exception e) when (e is WebException || e is System.Net.Http.HttpRequestException) { Thread.Sleep(200); }
             }
+            Dispose();
             throw new Exception("TechIDHost stand-in did not start");
         }
 
