@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace ZenleZo.Windows.Setup;
 
@@ -18,4 +20,13 @@ public partial class ToggleControl : UserControl
 	public ToggleControl() {
 		this.InitializeComponent();
 	}
+}
+
+/// <summary>
+/// Checks the OFF button while the option's State is false, and sets State false when it is checked.
+/// </summary>
+public class InverseBooleanConverter : IValueConverter
+{
+	public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => !(value is true);
+	public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => !(value is true);
 }

@@ -109,7 +109,7 @@ public class Installer
     {
         var settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        var result = await cli.RunAsync(new CommandLineAction("show"), quiet: true, throwOnError: true, ct: ct);
+        var result = await cli.RunAsync(new CommandLineAction("show"), quiet: true, throwOnError: false, ct: ct);
         if (!result.Success || string.IsNullOrWhiteSpace(result.StdOut)) return settings;
 
         try
@@ -244,7 +244,7 @@ public class Installer
             {
                 Step($"Configuring {opt.Label}...", 1);
                 // Command results are not checked, so one failed option does not stop the install.
-                await cli.RunAsync(opt, quiet: true, throwOnError: true, ct: ct);
+                await cli.RunAsync(opt, quiet: true, throwOnError: false, ct: ct);
             }
 
             Step("Installing the TechIDAgent service...", configSteps);
