@@ -13,6 +13,7 @@
 //   POST /stub/elevate/{id}/approve?message=...        approve a pending elevate request
 //   POST /stub/elevate/{id}/deny?message=...           deny it
 //   POST /stub/account_request  {DomainGuid, Username, Minutes}   a just-in-time account request
+//   POST /stub/clearkey/{DomainGuid}                   "Clear the public key" of an agent, so another may take it over
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -87,8 +88,20 @@ app.MapPost("/domain/new", async c =>
     }
     await (known ? Fail("DomainGuid already in use") : Ok()).ExecuteAsync(c);
 });
+// The public key a DomainGuid registered stays until the portal clears it: another key is refused.
 foreach (var path in new[] { "/domain/info", "/domain/info2" })
-    app.MapPost(path, async c => { var dom = await Body(c); lock (gate) Agent(c)["Info"] = dom; await Ok().ExecuteAsync(c); });
+    app.MapPost(path, async c =>
+    {
+        var dom = await Body(c);
+        bool refused;
+        lock (gate)
+        {
+            var key = (string)Agent(c)["Info"]?["PublicKey"];
+            refused = !string.IsNullOrEmpty(key) && key != (string)dom["PublicKey"];
+            if (!refused) Agent(c)["Info"] = dom;
+        }
+        await (refused ? Fail("Public key does not match the one registered") : Ok()).ExecuteAsync(c);
+    });
 app.MapPost("/domain/info/option", async c =>
 {
     var opt = (JsonObject)await Body(c);
@@ -242,6 +255,15 @@ app.MapPost("/stub/account_request", async c =>
     r["DisableCentralHostDateTime"] = DateTime.Now.AddMinutes(minutes);
     lock (gate) accountRequests.Add(r);
     await Results.Json(r).ExecuteAsync(c);
+});
+app.MapPost("/stub/clearkey/{domainGuid}", (string domainGuid) =>
+{
+    lock (gate)
+    {
+        if (!agents.TryGetValue(domainGuid, out var a)) return Results.NotFound();
+        if (a["Info"] is JsonObject info) info["PublicKey"] = null;
+        return Results.Ok();
+    }
 });
 app.MapGet("/stub/state", () => { lock (gate) return Results.Json(new JsonObject { ["ClientGuid"] = clientGuid,
     ["Agents"] = new JsonObject(agents.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)kv.Value.DeepClone()))),

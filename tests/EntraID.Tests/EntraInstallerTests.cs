@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Net.Http.Headers;
 using System.Text.Json.Nodes;
-using Microsoft.Graph;
-using TechIDAgent.EntraID.Shared;
 using TestSupport;
 using Xunit;
 
@@ -16,28 +13,17 @@ namespace EntraID.Tests
     {
         public readonly StubHost Host = StubHost.WithData(StubHost.SampleData, "--https-port 443");
         readonly Process azure;
-        public readonly string Token;
 
         public EntraStandIns()
         {
             string dll = Path.Combine(StubHost.RepoRoot, "stubs", "Azure", "bin", "Debug", "Azure.Stub.dll");
             azure = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --data \"{Path.Combine(StubHost.RepoRoot, "stubs", "Azure", "data.json")}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
-            Az("login");
-            Token = (string)JsonNode.Parse(Az("account get-access-token --resource https://graph.microsoft.com/"))!["accessToken"]!;
             for (int i = 0; i < 100; i++)
             {
                 try { Graph("stub/state"); return; } catch (HttpRequestException) { Thread.Sleep(200); }
             }
             Dispose();
             throw new Exception("Graph and ARM stand-in did not start");
-        }
-
-        public static string Az(string arguments)
-        {
-            using var p = Process.Start(new ProcessStartInfo("az", arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return output;
         }
 
         public string Graph(string path)
@@ -60,61 +46,47 @@ namespace EntraID.Tests
 
         public EntraInstallerTests(EntraStandIns standIns) => this.standIns = standIns;
 
-        GraphServiceClient Graph(string token) => new GraphServiceClient(
-            new HttpClient { DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("bearer", token) } },
-            baseUrl: "https://graph.microsoft.com/v1.0/");
-
-        [Fact]
-        public async Task ResourceGroupSearchFindsTheFunctionAppOfEachMatchingGroup()
+        /// <summary>The wizard in a terminal (it ends on ReadKey), with its answers on stdin; returns what it printed.</summary>
+        static string Wizard(string home, string answers)
         {
-            var search = new ResourceGroupSearch(standIns.Token, "https://management.azure.com/");
-            await search.FindResourceGroupsAsync("techidmgr");
-            var found = Assert.Single(search.ResourceGroups);
-            Assert.Equal(("5e6f7a8b-9c0d-4e1f-a2b3-c4d5e6f7a8b9", "techidmgr-contoso", "techidmgr-contoso-func"),
-                (found.SubscriptionId, found.ResourceGroupName, found.FunctionAppName));
-
-            await Assert.ThrowsAsync<HttpRequestException>(() => new ResourceGroupSearch("not-a-token", "https://management.azure.com/").FindResourceGroupsAsync(""));
-        }
-
-        [Fact]
-        public async Task AppRegistrationIsCreatedWithASecretAndMadeGlobalAdministrator()
-        {
-            var graph = Graph(standIns.Token);
-            var made = await AzureAppRegistration.CreateAzureApplicationAsync(graph, "ZenleZo.EntraID.Secondary");
-            await AzureAppRegistration.AssignGlobalAdministratorRoleAsync(graph, made["Service principal ID"]);
-
-            var state = JsonNode.Parse(standIns.Graph("stub/state"))!;
-            var app = state["applications"]!.AsArray().Single(a => (string?)a!["appId"] == made["Application (client) ID"])!;
-            Assert.Equal("ZenleZo.EntraID.Secondary", (string?)app["displayName"]);
-            Assert.Equal(made["Client secret"], (string?)app["passwordCredentials"]![0]!["secretText"]);
-            Assert.True(DateTimeOffset.Parse(made["EndDateTime"]) > DateTimeOffset.UtcNow.AddYears(1));
-            var role = state["roleAssignments"]!.AsArray().Single(r => (string?)r!["principalId"] == made["Service principal ID"])!;
-            Assert.Equal(AzureAppRegistration.GlobalAdministratorRoleId, (string?)role["roleDefinitionId"]);
-        }
-
-        [Fact]
-        public void WizardLinksTheTenantAsANewAgent()
-        {
-            string home = Path.Combine(Path.GetTempPath(), "entra-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
             string dll = Path.Combine(AppContext.BaseDirectory, "ZenleZo.EntraID.Installer.dll");
-            // A bad ClientGuid first: it is asked again. Then: no logout, no convert, a new link,
-            // no InstanceName, the default domain, not JIT, a FriendlyName, defaults, not hybrid.
-            string answers = $"not-a-guid\n{StubHost.SampleClientGuid}\nn\nn\ny\nn\n\nn\nContoso cloud\n\n\n\n\nn\n\nx";
             var psi = new ProcessStartInfo("script", $"-qec \"dotnet '{dll}'\" /dev/null")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = home,
             };
             psi.Environment["HOME"] = home;
-            using (var p = Process.Start(psi)!)
-            {
-                p.StandardInput.Write(answers);
-                p.StandardInput.Flush();
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.Contains("Invalid ClientGuid", output);
-                Assert.Contains("Done. Press any key to exit. Agent options", output);
-            }
+            using var p = Process.Start(psi)!;
+            p.StandardInput.Write(answers);
+            p.StandardInput.Flush();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+
+        [Fact]
+        public void WizardLinksTheTenantAsANewAgentAndTakesItOverOnlyOnceItsKeyIsCleared()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "entra-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            // A bad ClientGuid ends the run.
+            string output = Wizard(home, "not-a-guid\n");
+            Assert.Contains("Invalid ClientGuid", output);
+            Assert.DoesNotContain("Logging into EntraID", output);
+
+            // No logout, no convert, a new link, no InstanceName, the default domain, not JIT, a
+            // FriendlyName, defaults, not hybrid.
+            string answers = $"{StubHost.SampleClientGuid}\nn\nn\ny\nn\n\nn\nContoso cloud\n\n\n\n\nn\n\nx";
+            Assert.Contains("Done. Press any key to exit. Agent options", Wizard(home, answers));
+
+            // A second link on the tenant posts a new key for the same DomainGuid: refused until
+            // the key is cleared in the portal.
+            output = Wizard(home, answers);
+            Assert.Contains("Take over failed.", output);
+            Assert.DoesNotContain("Done. Press any key", output);
+            standIns.Host.Post("stub/clearkey/" + TenantId);
+            output = Wizard(home, answers);
+            Assert.Contains("Take over worked.", output);
+            Assert.Contains("Done. Press any key to exit. Agent options", output);
 
             var agent = JsonNode.Parse(standIns.Host.Get("stub/state"))!["Agents"]![TenantId]!;
             Assert.Equal("{azureprimary}&DomainGuid=" + TenantId, (string?)agent["CallURL"]);

@@ -89,10 +89,9 @@ namespace ZenleZo.EntraID.Installer
                             return;
                         }
 
-                        // An InstanceName given on the command line is stored with a leading
-                        // backslash. One entered at the prompt in InstallSecondary is stored
-                        // without it.
-                        InstanceName = "\\" + args[++i];
+                        // Stored without a backslash, as one entered at the prompt in
+                        // InstallSecondary is; the backslash is added when the name is registered.
+                        InstanceName = args[++i];
                     }
                     else if (arg == "clientguid")
                     {
@@ -151,9 +150,7 @@ namespace ZenleZo.EntraID.Installer
                     ClientGuid = File.ReadAllText(file).Trim();
                 }
 
-                //ClientGuid, asked until it is a valid one
-                while (true)
-                {
+                //ClientGuid
                 Console.Write("Enter your ClientGuid (default: " + ClientGuid + "):");
                 string? ClientGuid_Users_Input = Console.ReadLine();
 
@@ -174,12 +171,10 @@ namespace ZenleZo.EntraID.Installer
                 if (!Guid.TryParse(ClientGuid_Users_Input, out userClientGuid))
                 {
                     Console.WriteLine("Invalid ClientGuid");
-                    continue;
+                    return;
                 }
 
                 ClientGuid = ClientGuid_Users_Input;
-                break;
-                }
 
                 var directory = Path.GetDirectoryName(file);
                 if (directory == null)
@@ -216,7 +211,7 @@ namespace ZenleZo.EntraID.Installer
                 var paprsa = new Telreria.RSA();
                 paprsa.PublicKey = PrimaryPublicKey;
 
-                Console.WriteLine($"If you are seeing too many \"logging out of ...\" lines and the next operation is taking too long, then you can delete (or rename) {Environment.SpecialFolder.UserProfile}\\.azure");
+                Console.WriteLine($"If you are seeing too many \"logging out of ...\" lines and the next operation is taking too long, then you can delete (or rename) {Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)}\\.azure");
                 // Each subscription from "account list" is visited to clear cached CLI sessions. A
                 // large CLI cache makes this slow, as the message above warns.
                 if ("y" == AskYNQuestion("Do you want to logout of all Azure Tenants?", "y"))
@@ -554,7 +549,7 @@ namespace ZenleZo.EntraID.Installer
                 Console.WriteLine("DomainGuid (" + DomainGuid + ") already in use. Attempting to take over...");
                 // A return of 0 from PostInfo means the takeover was refused, and the install
                 // stops before any app registration is created.
-                if (techIDHost.domain.PostInfo(DomainName + InstanceName, TenantDisplayName + InstanceName, domainrsa.PublicKey) == 0)
+                if (techIDHost.domain.PostInfo(DomainName + (InstanceNameSet ? "\\" : "") + InstanceName, TenantDisplayName + InstanceName, domainrsa.PublicKey) == 0)
                 {
                     Console.WriteLine("Take over failed.");
                     Console.WriteLine(" If take over was intended, \"Clear the public key\" for the existing agent from the Management Console and try again....or Contact support@vendor.example");
