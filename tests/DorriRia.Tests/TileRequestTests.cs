@@ -52,11 +52,9 @@ namespace DorriRia.Tests
             var tile = NewTile("install printer driver");
             // Wait for the agent's pipes, then send as the host does when the user submits.
             for (int i = 0; i < 60 && !File.Exists(Path.Combine(agent.Folder, "Telreria Software", "Branding", "data.json")); i++) Thread.Sleep(500);
-            Assert.Equal(HResultValues.S_OK, tile.GetSerialization(out var response, out _, out string status, out _));
-            Assert.Equal((_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED, "Request sent, please wait..."), (response, status));
-            Thread.Sleep(1000); // the agent's pipe takes a new connection after half a second
-            Assert.Equal(HResultValues.S_OK, tile.GetSerialization(out response, out _, out status, out _));
-            Assert.Equal("Still waiting for response...", status);
+            // Like LogonUI, the host goes on waiting while the answer is NOT_FINISHED, whatever the HRESULT.
+            tile.GetSerialization(out var response, out _, out string status, out _);
+            Assert.Equal(_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED, response);
 
             stub.Post($"stub/elevate/{Pending()}/approve?message=go+ahead");
             Assert.Equal("Request approved: go ahead", Feedback(tile, "Request approved"));

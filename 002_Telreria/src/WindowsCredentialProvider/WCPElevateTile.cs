@@ -535,9 +535,9 @@ namespace Telreria.WindowsCredentialProvider
         /// <summary>
         /// The status blocks below are checked in sequence against currentRequest.
         /// SendAndCheckRequest may change that status in between, so a call that sends the initial
-        /// request can fall into the approved or denied block in the same pass; while the answer is
-        /// still outstanding, the send returns its wait text with S_OK. Any path that reaches the
-        /// end returns CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt open.
+        /// request can fall into the pending, approved or denied block in the same pass. Any path
+        /// that reaches the end returns CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt
+        /// open.
         /// </summary>
         public int GetSerialization(out _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr,
                             out _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs,
@@ -564,7 +564,6 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Request sent, please wait...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                    if (!IsAnswered()) return HResultValues.S_OK;
                 }
 
 
@@ -577,7 +576,6 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Still waiting for response...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                    if (!IsAnswered()) return HResultValues.S_OK;
                 }
 
                 if (this.currentRequest?.Status == Consts.ElevateRequestStatus.approved)
@@ -677,9 +675,6 @@ namespace Telreria.WindowsCredentialProvider
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
             return HResultValues.E_NOTIMPL;
         }
-
-        private bool IsAnswered() => this.currentRequest?.Status == Consts.ElevateRequestStatus.approved
-            || this.currentRequest?.Status == Consts.ElevateRequestStatus.denied;
 
         /// <summary>
         /// LogonUI only calls this after GetSerialization has returned S_OK and a logon has been

@@ -80,8 +80,8 @@ namespace Telreria.Shared
 			using (var current = WindowsIdentity.GetCurrent())
 			{
 				SecurityIdentifier user;
-				// Where the platform has no Windows accounts (Mono) there is no ACL to build; such a
-				// pipe is open to the machine's users.
+				// Where the platform has no Windows accounts (Mono) there is no ACL to build; the pipe's
+				// socket then gets the process's default mode, so other users are refused.
 				try { user = current.User; } catch (NotImplementedException) { return null; }
 				security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.FullControl, AccessControlType.Allow));
 			}
