@@ -17,6 +17,7 @@ namespace DomainService
             Title = "TechIDAgent " + Consts.Version;
             Width = 640;
             Height = 480;
+            LocalDataStore.SetBaseCategory(""); // as "show" does: read from the root, not from the instance the command line chose
             var text = new StringBuilder();
             var categories = new List<string> { "" };
             foreach (string parent in new[] { Consts.LocalDataStoreLocation.Instance, Consts.LocalDataStoreLocation.SharedUser })
