@@ -9,12 +9,11 @@ using System.Linq;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine = 0, Domain = 1, ApplicationDirectory = 2 }
+    public enum ContextType { Machine = 0, Domain = 1 }
 
     public class PrincipalContext : IDisposable
     {
-        public PrincipalContext(ContextType contextType) { ContextType = contextType; }
-        public ContextType ContextType { get; }
+        public PrincipalContext(ContextType contextType) { }
         public void Dispose() { }
     }
 
@@ -26,14 +25,11 @@ namespace System.DirectoryServices.AccountManagement
         internal List<string> members = new List<string>();
         internal bool stored;
 
-        public PrincipalContext Context { get; internal set; }
         public string SamAccountName { get; set; }
-        public string Name { get => SamAccountName; set => SamAccountName = value; }
         public string DisplayName { get; set; }
         public string Description { get; set; }
 
         public void Save() { AccountStore.Save(this); stored = true; }
-        public void Delete() { AccountStore.Delete(this); stored = false; }
         public void Dispose() { }
     }
 
@@ -41,7 +37,6 @@ namespace System.DirectoryServices.AccountManagement
     {
         public bool? Enabled { get => enabled; set => enabled = value; }
         public bool PasswordNeverExpires { get; set; }
-        public bool UserCannotChangePassword { get; set; }
         public void SetPassword(string newPassword)
         {
             password = newPassword ?? throw new ArgumentNullException(nameof(newPassword));
@@ -51,7 +46,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class UserPrincipal : AuthenticablePrincipal
     {
-        public UserPrincipal(PrincipalContext context) { Context = context; Kind = "user"; }
+        public UserPrincipal(PrincipalContext context) { Kind = "user"; }
 
         public static UserPrincipal FindByIdentity(PrincipalContext context, string identityValue) =>
             AccountStore.Find(identityValue, "user", () => new UserPrincipal(context)) as UserPrincipal;
@@ -59,7 +54,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class GroupPrincipal : Principal
     {
-        public GroupPrincipal(PrincipalContext context) { Context = context; Kind = "group"; }
+        public GroupPrincipal(PrincipalContext context) { Kind = "group"; }
 
         public PrincipalCollection Members => new PrincipalCollection(this);
 
@@ -74,7 +69,6 @@ namespace System.DirectoryServices.AccountManagement
         internal PrincipalCollection(GroupPrincipal group) { this.group = group; }
 
         public void Add(Principal principal) { if (!Contains(principal)) group.members.Add(principal.SamAccountName); }
-        public bool Remove(Principal principal) => group.members.RemoveAll(m => Same(m, principal.SamAccountName)) > 0;
         public bool Contains(Principal principal) => group.members.Any(m => Same(m, principal.SamAccountName));
 
         static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
@@ -130,18 +124,6 @@ namespace System.DirectoryServices.AccountManagement
                 var rows = Read();
                 rows.RemoveAll(r => r[0] == p.Kind && Same(r[1], p.SamAccountName));
                 rows.Add(new[] { p.Kind, p.SamAccountName, p.DisplayName, p.Description, (p.enabled ?? true).ToString(), p.password, string.Join(",", p.members) });
-                Write(rows);
-            }
-        }
-
-        internal static void Delete(Principal p)
-        {
-            lock (typeof(AccountStore))
-            {
-                var rows = Read();
-                rows.RemoveAll(r => r[0] == p.Kind && Same(r[1], p.SamAccountName));
-                foreach (var g in rows.Where(r => r[0] == "group"))
-                    g[6] = string.Join(",", g[6].Split(',').Where(m => m != "" && !Same(m, p.SamAccountName)));
                 Write(rows);
             }
         }

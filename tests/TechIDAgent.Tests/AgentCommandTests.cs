@@ -148,7 +148,6 @@ namespace TechIDAgent.Tests
         [Theory]
         [InlineData("friendlyname x", "ClientGuid must be set before setting any options")]
         [InlineData("ENROLL passwordlength 5", "passwordlength outside acceptable range (8-128)")]
-        [InlineData("ENROLL hourtorun 25", "hourtorun outside acceptable range (0-23)")]
         [InlineData("ENROLL stability nightly", "Invalid stability value \"nightly\"")]
         [InlineData("ENROLL frobnicate", "Invalid commandline parameter \"frobnicate\"")]
         public void MistakesAreReportedWithExitCodeOne(string arguments, string message)

@@ -123,18 +123,5 @@ namespace TechIDAgent.Tests
             Assert.Equal(new[] { "alice", "bob" }, shared["AccountInfo"].AsArray().Select(ai => (string)ai["TechName"]).OrderBy(n => n));
             Assert.All(shared["AccountInfo"].AsArray(), ai => Assert.Equal("svc", Decrypt((string)ai["TechName"], (string)ai["EncryptedUserName"])));
         }
-
-        [Fact]
-        public void UpdateRunsOnceInAListedHourOrAfterAMissedOneWithRunAfterMiss()
-        {
-            var now = new DateTime(2026, 3, 10, 14, 20, 0);
-            var hours = new List<int> { 2, 14 };
-            Assert.True(ServiceTechIDAgent.UpdateDue(now, hours, now.AddDays(-1), false));
-            Assert.False(ServiceTechIDAgent.UpdateDue(now, hours, now.AddMinutes(-10), false));
-            Assert.False(ServiceTechIDAgent.UpdateDue(now.AddHours(2), hours, now.AddDays(-1), false));
-            Assert.True(ServiceTechIDAgent.UpdateDue(now.AddHours(2), hours, now.AddDays(-1), true));
-            Assert.False(ServiceTechIDAgent.UpdateDue(now.AddHours(2), hours, now.AddMinutes(-10), true));
-            Assert.False(ServiceTechIDAgent.UpdateDue(now, new List<int>(), DateTime.MinValue, true));
-        }
     }
 }

@@ -19,7 +19,6 @@ namespace DomainService
             this.techs = techs;
         }
 
-        public string UserName => userName;
         public List<RESTData.Tech> Techs => techs;
 
         static ContextType Context => LocalDataStore.GetStringValue("AccountType") == Consts.AccountType.SharedDomain ? ContextType.Domain : ContextType.Machine;

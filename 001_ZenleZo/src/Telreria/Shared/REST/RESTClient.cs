@@ -23,7 +23,6 @@ namespace Telreria
 
         public NameValueCollection nvc = HttpUtility.ParseQueryString(string.Empty);
         public HttpClient client;
-        public HttpStatusCode LastStatusCode;
 
         public RESTClient(string hostAddress, double timeout)
         {
@@ -48,7 +47,6 @@ namespace Telreria
 
         public virtual void SetLastStatusCode(HttpResponseMessage response, string location)
         {
-            LastStatusCode = response.StatusCode;
             LoggingFunction?.Invoke($"{response.RequestMessage?.Method} {location} -> {(int)response.StatusCode}",
                 response.IsSuccessStatusCode ? BasicLogger.LogLevels.Debug : BasicLogger.LogLevels.Warning);
         }
