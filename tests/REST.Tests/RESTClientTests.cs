@@ -25,5 +25,13 @@ namespace REST.Tests
             var host = NewHost(Guid.NewGuid().ToString());
             Assert.Throws<UnauthorizedException>(() => host.tech.GetClientOption("CompanyName"));
         }
+
+        [Fact]
+        public void DomainCallsWaitForTheDomainGuid()
+        {
+            var host = new TechIDHost(StubHost.SampleClientGuid, stub.Address);
+            Assert.Equal(Guid.Empty, host.DomainGuid);
+            Assert.False(host.domain.PostStatus("starting", false));
+        }
     }
 }

@@ -98,10 +98,10 @@ namespace Telreria
                     // receiver must rebuild exactly this string.
                     string sig = rsa.CreateSignature(fileName + " --- " + timestamp, true);
 
-                    // Added to the client's shared collection, so repeated calls on the same
-                    // RESTClient accumulate duplicate Time and Signature entries.
-                    rc.nvc.Add("Time", timestamp);
-                    rc.nvc.Add("Signature", sig);
+                    // Set in the client's shared collection, replacing the entries of an earlier
+                    // upload on the same RESTClient.
+                    rc.nvc.Set("Time", timestamp);
+                    rc.nvc.Set("Signature", sig);
 
                     // Send the POST request and await the response.
                     var sendTask = rc.client.PostAsync(uploadUrl + "?" + rc.nvc.ToString(), content);

@@ -46,8 +46,9 @@ namespace Telreria
 
         public static void Serialize<T>(StreamWriter sw, T input)
         {
-            // Writes straight to the base stream, bypassing anything already buffered in the
-            // StreamWriter.
+            // Writes straight to the base stream, so anything already buffered in the StreamWriter
+            // is flushed first.
+            sw.Flush();
             JsonSerializer.Serialize(sw.BaseStream, input, typeof(T), DefaultJSONOptions);
         }
 

@@ -86,12 +86,11 @@ namespace Telreria
         {
             List<string> retList = new List<string>();
 
-            // Subkey paths are relative to HKLM and opened in the 64-bit view, while
-            // Registry.GetValue and SetValue use the process's default view; in a 32-bit process
-            // these can point at different keys.
+            // Subkey paths are relative to HKLM and opened in the process's default view, the
+            // one Registry.GetValue and SetValue use.
             string subKey = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != @"" ? @"\" + category : "");
 
-            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey subkey = key.OpenSubKey(subKey, false))
                 {
@@ -112,7 +111,7 @@ namespace Telreria
 
             string subKey = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != @"" ? @"\" + category : "");
 
-            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey subkey = key.OpenSubKey(subKey, false))
                 {
@@ -141,7 +140,7 @@ namespace Telreria
             List<string> retList = new List<string>();
             string subKey = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != @"" ? @"\" + category : "");
 
-            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey subkey = key.OpenSubKey(subKey, false))
                 {
@@ -332,7 +331,7 @@ namespace Telreria
             // Copy all values within the source key
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object valueData = sourceKey.GetValue(valueName);
+                object valueData = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind valueKind = sourceKey.GetValueKind(valueName);
                 destinationKey.SetValue(valueName, valueData, valueKind);
             }

@@ -75,11 +75,10 @@ namespace Telreria
                     // signature is tied to this file and to a time the server itself issued.
                     string time = rc.Get("/management/time", new System.Collections.Specialized.NameValueCollection());
                     string signature = rsa.CreateSignature(filename + " --- " + time, true);
-                    // These entries are added to the client's shared collection and are never
-                    // removed here, so calling this twice on one RESTClient leaves duplicate Time
-                    // and Signature keys in the query.
-                    rc.nvc.Add("Time", time);
-                    rc.nvc.Add("Signature", signature);
+                    // These entries are set in the client's shared collection and are never
+                    // removed here; a second call on one RESTClient replaces them.
+                    rc.nvc.Set("Time", time);
+                    rc.nvc.Set("Signature", signature);
 
                     var postTask = rc.client.PostAsync(uploadUrl + "?" + rc.nvc.ToString(), content);
                     // A post that has not finished after 30 seconds counts as a failure, but the
@@ -147,7 +146,8 @@ namespace Telreria
         public static void Serialize<T>(StreamWriter sw, T input)
         {
             // This writes straight to the base stream and skips the writer's buffer, so text still
-            // held in the writer may end up after the JSON or be mixed with it.
+            // held in the writer is flushed first.
+            sw.Flush();
             System.Text.Json.JsonSerializer.Serialize(sw.BaseStream, input, typeof(T), DefaultJSONOptions);
         }
 

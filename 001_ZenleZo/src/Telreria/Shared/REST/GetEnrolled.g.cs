@@ -81,7 +81,8 @@ namespace Telreria.Shared.REST {
         
         public System.Guid DomainGuid {
             get {
-                return System.Guid.Parse((this.nvc.Get("DomainGuid") ?? ""));
+                System.Guid.TryParse(this.nvc.Get("DomainGuid"), out System.Guid domainGuid);
+                return domainGuid;
             }
             set {
                 this.nvc.Remove("DomainGuid");

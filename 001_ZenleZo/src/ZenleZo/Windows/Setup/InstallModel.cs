@@ -305,12 +305,12 @@ namespace ZenleZo.Windows.Setup
             ExistingInstall? found = null;
 
             // Exceptions from the scan are rethrown to the caller because no onFailure is given.
+            // ExistingInstall is set only by a scan that ran, so a skipped scan keeps the last one.
             await RunAsync(work: async (ct) =>
             {
                 found = await Installer.ScanForExistingInstall(ct);
+                this.ExistingInstall = found;
             });
-
-            this.ExistingInstall = found;
         }
     }
 }

@@ -53,19 +53,17 @@ public class Installer
     /// </summary>
     public async Task<ExistingInstall?> ScanForExistingInstall(CancellationToken ct)
     {
-        ct.Register(async () =>
+        using var cancelled = ct.Register(async () =>
         {
             Log("Scan cancelled.", Telreria.BasicLogger.LogLevels.Info);
         });
         try
         {
-            Step("Checking for existing install", 1);
-
-            // Progress is reset only after the first step has been reported, so that step is
-            // counted against whatever stepTotal the previous run left behind; the later steps
-            // count against a total of 7.
+            // Progress is reset before the first step is reported; the scan reports 5 steps.
             stepIndex = 0;
-            stepTotal = 7;
+            stepTotal = 5;
+
+            Step("Checking for existing install", 1);
 
             var localInstall = default(ExistingInstall);
 
@@ -128,10 +126,11 @@ public class Installer
     /// <summary>Run the full install, configure, and service start workflow.</summary>
     public async Task Install(InstallOptions options, CancellationToken ct = default)
     {
-        ct.Register(async () =>
+        // The registration ends with this method, so a later cancel of the token rolls nothing
+        // back; a cancel during the install is rolled back once, by the catch below.
+        using var cancelled = ct.Register(() =>
         {
             Log("Install cancelled.", Telreria.BasicLogger.LogLevels.Info);
-            await DoRollback();
         });
 
         var downloadFilename = default(string);
@@ -139,15 +138,15 @@ public class Installer
         try
         {
             // Each fixed phase below advances by configSteps, so with N configuration options the
-            // progress reaches 9 × N. For example, with N = 3 the total is 27: seven phases of 3
-            // (21), three single configuration steps (3), and a final 1, which makes 25.
+            // progress reaches 8 × N + 1. For example, with N = 3 the total is 25: seven phases of 3
+            // (21), three single configuration steps (3), and a final 1.
             var configSteps = options.Configuration.Count();
             var stepsPerConfig = options.IsUpdate
                 ? throw new NotImplementedException("Configuring an existing installation is not yet supported.")
-                : 9;
+                : 8;
 
             stepIndex = 0;
-            stepTotal = stepsPerConfig * configSteps;
+            stepTotal = stepsPerConfig * configSteps + 1;
 
             var downloadUrl = "";
 
@@ -262,15 +261,12 @@ public class Installer
         }
         catch (OperationCanceledException)
         {
-            // Rollback reporting restarts the bar at 0 of 3. The later Step(…, 4) ends it at 5 of
-            // 3, so consumers should clamp the value.
+            // Rollback reporting restarts the bar at 0 of 3 and ends it at 3 of 3.
             stepIndex = 0;
             stepTotal = 3;
             Step("Install canceled, rolling back service...", 1);
-            // The cancellation callback registered above may also roll back, so uninstall can run
-            // twice; DoRollback swallows the second failure.
             await DoRollback();
-            Step("Rollback complete", 4);
+            Step("Rollback complete", 2);
             throw;
         }
         catch (Exception e)
@@ -282,7 +278,7 @@ public class Installer
             Log("Attempting rollback.", Telreria.BasicLogger.LogLevels.Info);
             Step($"Install failed, rolling back service...", 1);
             await DoRollback();
-            Step("Rollback complete", 4);
+            Step("Rollback complete", 2);
             throw;
         }
 
