@@ -25,9 +25,19 @@ namespace TechIDFilter.Tests
         [Fact]
         public void AdminCredUIPromptAllowsOnlyDorriRia()
         {
-            var allow = RunFilter(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI, 0x100 | 0x1,
-                new[] { PasswordProvider, DorriRia, SmartCardProvider });
+            var console = Console.Out;
+            var written = new System.IO.StringWriter();
+            Console.SetOut(written);
+            int[] allow;
+            try
+            {
+                allow = RunFilter(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI, 0x100 | 0x1,
+                    new[] { PasswordProvider, DorriRia, SmartCardProvider });
+            }
+            finally { Console.SetOut(console); }
             Assert.Equal(new[] { 0, 1, 0 }, allow);
+            // The filter traces its calls at Trace, below the default Info level.
+            Assert.DoesNotContain("Filter - Start", written.ToString());
         }
 
         [Theory]

@@ -78,12 +78,14 @@ namespace Telreria
         }
 
         /// <summary>
-        /// Throws on null. "verbose" and unknown names return Unspecified.
+        /// Throws on null. Unknown names return Unspecified.
         /// </summary>
         public static LogLevels LogLevelFromString(string value)
         {
-            switch (value.ToLower())
+            switch (value.ToLowerInvariant())
             {
+                case "verbose":
+                    return LogLevels.Verbose;
                 case "trace":
                     return LogLevels.Trace;
                 case "debug":
@@ -313,7 +315,7 @@ namespace Telreria
             var st = new StackTrace();
             var sf = st.GetFrame(1);
             var currentMethodName = sf.GetMethod();
-            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - Start");
+            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - Start", logLevel);
         }
 
         public void LogMethodCallEnd(LogLevels logLevel = LogLevels.Trace)
@@ -321,7 +323,7 @@ namespace Telreria
             StackTrace st = new StackTrace();
             StackFrame sf = st.GetFrame(1);
             var currentMethodName = sf.GetMethod();
-            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - End");
+            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - End", logLevel);
         }
 
         public void LogException(Exception ex, LogLevels logLevel = LogLevels.Trace)
@@ -329,14 +331,14 @@ namespace Telreria
             var st = new StackTrace();
             var sf = st.GetFrame(1);
             var currentMethodName = sf.GetMethod();
-            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - Exception " + ex.Message);
-            Log(ex.StackTrace);
+            Log(currentMethodName.DeclaringType?.Name + "::" + currentMethodName.Name + " - Exception " + ex.Message, logLevel);
+            Log(ex.StackTrace, logLevel);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogParameter(string name, object obj, LogLevels logLevel = LogLevels.Trace)
         {
-            var cast = obj.GetType();
+            var cast = obj?.GetType() ?? typeof(object);
             if (cast.IsPrimitive || obj is string || obj is decimal ||
                 obj is DateTime || obj is Guid || obj is Enum)
             {
@@ -346,7 +348,7 @@ namespace Telreria
             {
                 var sb = new StringBuilder();
                 GetMembersAsString(obj, sb);
-                Log($"  Parameter {name}{Environment.NewLine}{sb}{name}{Environment.NewLine}  End of {name}");
+                Log($"  Parameter {name}{Environment.NewLine}{sb}  End of {name}", logLevel);
             }
         }
 

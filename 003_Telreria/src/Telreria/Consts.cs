@@ -116,7 +116,7 @@ namespace Telreria
             /// Chooses the unique or shared badge only from whether the type is a Shared* value.
             /// The extension is appended exactly as passed.
             /// </summary>
-            public static string AccountSharedImage(string accountType, string extension = "png", string def = "")
+            public static string AccountSharedImage(string accountType, string extension = ".png", string def = "")
             {
                 switch (accountType)
                 {

@@ -49,8 +49,9 @@ namespace Telreria
 
         public static void Serialize<T>(StreamWriter sw, T input)
         {
-            // Writes to the underlying stream, bypassing the writer's own buffer. Text already
-            // written through sw but not flushed can end up after this JSON.
+            // Writes to the underlying stream, bypassing the writer's own buffer, so text already
+            // written through sw is flushed first.
+            sw.Flush();
             System.Text.Json.JsonSerializer.Serialize(sw.BaseStream, input, typeof(T), options: DefaultJSONOptions);
         }
 

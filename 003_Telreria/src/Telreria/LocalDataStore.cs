@@ -83,15 +83,14 @@ namespace Telreria
         }
 
         /// <summary>
-        /// Names are read from the category, but each one is deleted from the base location, not
-        /// from inside the category.
+        /// Names are read from the category, and each one is deleted from inside the category.
         /// </summary>
         public static void RemoveCategoryValues(string category)
         {
             var list = GetStringValueNames(category);
             foreach (var name in list)
             {
-                LocalDataStore.RemoveStringValue(name);
+                LocalDataStore.RemoveStringValue(category, name);
             }
         }
 
@@ -104,10 +103,9 @@ namespace Telreria
         {
             List<string> result = new List<string>();
 
-            // Uses the 64-bit registry view explicitly, whereas the Registry.GetValue and SetValue
-            // calls use the process's default view.
+            // Uses the process's default view, the one the Registry.GetValue and SetValue calls use.
             var regloc = RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : "");
-            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey key = parent.OpenSubKey(regloc, false))
                 {
@@ -130,7 +128,7 @@ namespace Telreria
             List<System.Tuple<string, string>> result = new List<System.Tuple<string, string>>();
 
             var regloc = RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : "");
-            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey key = parent.OpenSubKey(regloc, false))
                 {
@@ -160,7 +158,7 @@ namespace Telreria
         {
             List<string> result = new List<string>();
             var regloc = RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : "");
-            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey parent = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Default))
             {
                 using (RegistryKey key = parent.OpenSubKey(regloc, false))
                 {
@@ -241,7 +239,7 @@ namespace Telreria
             try
             {
 
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + "\\" + category, true))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegistryLocation.Replace("HKEY_LOCAL_MACHINE\\", "") + (category != "" ? "\\" + category : ""), true))
                 {
                     if (key != null)
                     {
@@ -389,7 +387,7 @@ namespace Telreria
             // Copy values from the source key to the destination
             foreach (string valueName in sourceKey.GetValueNames())
             {
-                object value = sourceKey.GetValue(valueName);
+                object value = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = sourceKey.GetValueKind(valueName);
                 destinationKey.SetValue(valueName, value, kind);
             }

@@ -69,10 +69,10 @@ namespace Telreria.Shared
 				Io.WriteUtf8(_req, message, MaxBytes);
 
 				var cts = new CancellationTokenSource(timeoutMs);
-				// A cancelled read becomes a TimeoutException; the stream is left open, so a late
-				// reply could still be waiting to be read.
+				// A cancelled read becomes a TimeoutException; the pipes are closed, so a late reply
+				// is never read as the answer to the next request, which connects anew.
 				try { return IoAsync.ReadUtf8Async(_resp, MaxBytes, cts.Token).GetAwaiter().GetResult(); }
-				catch (OperationCanceledException) { throw new TimeoutException("Timed out waiting for response."); }
+				catch (OperationCanceledException) { Dispose(); throw new TimeoutException("Timed out waiting for response."); }
 				finally { cts.Dispose(); }
 			}
 		}

@@ -157,11 +157,12 @@ namespace Telreria.Shared
 		public void Dispose()
 		{
 			// The join is bounded at 1 second; the loop may still be blocked in WaitForConnection
-			// and then outlives Dispose.
+			// and then outlives Dispose, still reading the token, so the token source is disposed
+			// only once the loop has ended.
 			_cts.Cancel();
 			// bounded join
 			try { _thread.Join(millisecondsTimeout: 1000); } catch { }
-			_cts.Dispose();
+			if (!_thread.IsAlive) _cts.Dispose();
 		}
 	}
 }
