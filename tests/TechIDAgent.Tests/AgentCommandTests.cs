@@ -150,6 +150,7 @@ namespace TechIDAgent.Tests
         [InlineData("ENROLL passwordlength 5", "passwordlength outside acceptable range (8-128)")]
         [InlineData("ENROLL stability nightly", "Invalid stability value \"nightly\"")]
         [InlineData("ENROLL frobnicate", "Invalid commandline parameter \"frobnicate\"")]
+        [InlineData("install", "install failed")]
         public void MistakesAreReportedWithExitCodeOne(string arguments, string message)
         {
             var (code, output) = agent.Run(arguments.Replace("ENROLL", enroll));

@@ -365,7 +365,8 @@ namespace DomainService
             var ext = target == null ? null : Path.GetExtension(target).ToLowerInvariant();
 
             // Kind is decided by target extension before host name, so explorer.exe is reported
-            // only when no target extension matched.
+            // only when no target extension matched, or when the target is the host itself.
+            if (hostName == "explorer.exe" && IsSameFileName(target, hostExe)) return "Explorer";
             if (ext == ".msi") return "MSI";
             if (ext == ".msp") return "MSP";
             if (ext == ".msc") return "MMC";

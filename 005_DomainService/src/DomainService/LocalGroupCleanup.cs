@@ -49,11 +49,12 @@ namespace DomainService
 
         private static bool IsSidOrphaned(DirectoryEntry member)
         {
+            SecurityIdentifier sid = null;
             try
             {
                 // TryGetSid swallows its own read and parse errors and returns null, so a member
                 // without a readable SID falls through to the name lookup below.
-                SecurityIdentifier sid = TryGetSid(member);
+                sid = TryGetSid(member);
                 if (sid != null)
                 {
                     // Translate requires a valid mapping; orphaned SIDs will fail
@@ -74,13 +75,16 @@ namespace DomainService
             }
             catch (IdentityNotMappedException)
             {
-                // SID exists but no trustee can map it -> orphaned/disabled
-                return true;
+                // SID exists but no trustee can map it -> orphaned/disabled. A name that cannot
+                // be mapped (e.g. the domain controller is unreachable) proves nothing, so the
+                // member is kept.
+                return sid != null;
             }
             catch (COMException)
             {
-                // The member cannot be read or resolved; treat it as orphaned
-                return true;
+                // The member cannot be read or resolved; only a member with a SID is treated as
+                // orphaned
+                return sid != null;
 
             }
             catch

@@ -887,10 +887,8 @@ namespace DomainService
                                 }
 
                                 string showitem = args[++i];
-                                // ConvertStringToDateTimeString is passed the option name here,
-                                // whereas the "show" case passes the stored value.
                                 var show = LocalDataStore.GetStringValue(showitem);
-                                string showtime = LocalDataStore.ConvertStringToDateTimeString(showitem);
+                                string showtime = LocalDataStore.ConvertStringToDateTimeString(show);
                                 Console.WriteLine("\"" + showitem + "\": \"" + show + "\" " +
                                                   (string.IsNullOrEmpty(showtime) ? "" : "(" + showtime + ")"));
 
@@ -1910,7 +1908,7 @@ namespace DomainService
                     }
                     if (install_me)
                     {
-                        InstallMe();
+                        has_error |= !InstallMe();
                     }
                     if (start_me)
                     {
@@ -1975,8 +1973,8 @@ namespace DomainService
 
         /// <summary>
         /// Registers the service through its installer classes and then creates the watchdog
-        /// scheduled task. Returns false if either step throws; the task is created only after the
-        /// install succeeds.
+        /// scheduled task. Returns false, with the error logged, if either step throws; the task is
+        /// created only after the install succeeds.
         /// </summary>
         public static bool InstallMe()
         {
@@ -1986,8 +1984,9 @@ namespace DomainService
                 ServiceHelper sh = new ServiceHelper("TechIDAgent", ServiceTechIDAgent.BasicLogger);
                 sh.CreateWatchDogScheduledTask();
             }
-            catch
+            catch (Exception e)
             {
+                Log("Error: install failed: " + e.Message, BasicLogger.LogLevels.Fatal);
                 return false;
             }
             return true;

@@ -181,12 +181,12 @@ namespace DomainService.Shared.WCP {
         private const uint WTD_STATEACTION_CLOSE = 2;
         private const uint WTD_CHOICE_FILE = 1;
         private const uint WTD_CHOICE_CATALOG = 2;
-        private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00000004;
+        private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00001000;
         private const uint WTD_LIFETIME_SIGNING_FLAG = 0x00000800;
 
         // HRESULT
         private const int S_OK = 0;
-        private const int TRUST_E_NOSIGNATURE = unchecked((int)0x80096001); // -2146762496
+        private const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100); // -2146762496
 
         // Hash algorithm name for SHA256 in catalog-admin context APIs.
         // Used with CryptCATAdminAcquireContext2 to force SHA256 hashing

@@ -91,7 +91,7 @@ namespace DomainService.Shared.WCP
             WTSDomainName = 7
         }
 
-        [DllImport("wtsapi32.dll", SetLastError = true)]
+        [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool WTSQuerySessionInformation(
             IntPtr hServer,
             int sessionId,
@@ -340,6 +340,7 @@ namespace DomainService.Shared.WCP
             // meaning an empty value, as for a session with nobody logged on.
             if (buffer == IntPtr.Zero || bytesReturned <= 2)
             {
+                if (buffer != IntPtr.Zero) WTSFreeMemory(buffer);
                 return null;
             }
 
