@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using CredentialProvider.Interop;
@@ -218,7 +219,7 @@ namespace Telreria.WindowsCredentialProvider
                 LogonId = lockedUserLuid,
                 Logon   = new PInvoke.KERB_INTERACTIVE_LOGON
                 {
-                    MessageType = PInvoke.KERB_LOGON_SUBMIT_TYPE.KerbInteractiveLogon,
+                    MessageType = PInvoke.KERB_LOGON_SUBMIT_TYPE.KerbWorkstationUnlockLogon,
                     LogonDomainName = new PInvoke.UNICODE_STRING
                     {
                         Length        = (ushort)domainBytes.Length,
@@ -285,10 +286,11 @@ namespace Telreria.WindowsCredentialProvider
                     Log.Log($"Security package {i}: id={pkg.wRPCID} name={name}",
                         BasicLogger.LogLevels.Unspecified);
 
-                    // Matching ignores case, and the first matching entry wins.
+                    // Matching ignores case, and the first matching entry wins. The package ID
+                    // the system assigns comes from LSA; wRPCID is only the RPC identifier.
                     if (string.Equals(name, targetPackage, StringComparison.OrdinalIgnoreCase))
                     {
-                        authPackage = pkg.wRPCID;
+                        new GetSerializationPacker(Log).RetrieveNegotiateAuthPackage(out authPackage);
                         Log.Log($"Found '{targetPackage}' package: id={authPackage}",
                             BasicLogger.LogLevels.Unspecified);
                         return;
@@ -485,9 +487,14 @@ namespace Telreria.WindowsCredentialProvider
                                 return sidKey;
                             }
 
-                            // Match on UPN-derived folder pattern: localPart_* or localPart.*
-                            if (folderName.StartsWith(localPart + ".", StringComparison.OrdinalIgnoreCase) ||
-                                folderName.StartsWith(localPart + "_", StringComparison.OrdinalIgnoreCase))
+                            // Match on UPN-derived folder pattern: localPart_* or localPart.*, where *
+                            // is a number (bob.000) or the start of the user's own domain
+                            // (bob.CONTOSO), never another user's name (bob.smith)
+                            string suffix = folderName.Length > localPart.Length ? folderName.Substring(localPart.Length + 1) : "";
+                            string userDomain = username.Contains("@") ? username.Split('@')[1] : "";
+                            if ((folderName.StartsWith(localPart + ".", StringComparison.OrdinalIgnoreCase) ||
+                                folderName.StartsWith(localPart + "_", StringComparison.OrdinalIgnoreCase)) &&
+                                (suffix.All(char.IsDigit) || userDomain.StartsWith(suffix, StringComparison.OrdinalIgnoreCase)))
                             {
                                 Log.Log($"TryResolveSidFromProfileList: local part prefix match -> {sidKey}",
                                     BasicLogger.LogLevels.Unspecified);

@@ -364,7 +364,7 @@ namespace Telreria.WindowsCredentialProvider
 
         }
 
-        private void RetrieveNegotiateAuthPackage(out uint authPackage)
+        internal void RetrieveNegotiateAuthPackage(out uint authPackage)
         {
             Log.LogMethodCall(BasicLogger.LogLevels.Trace);
 
