@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Sets this machine up for the Entra ID installer's stand-ins (run as root; safe to run again):
-# - az and az.cmd on PATH: stubs/az/az, the Azure CLI's stand-in;
+# - az on PATH: stubs/az/az, the Azure CLI's stand-in;
 # - the hostnames the code names mapped to loopback in /etc/hosts: the central host (ch001.techid.example)
 #   to 127.0.0.1, Microsoft Graph and Azure Resource Manager to 127.0.0.2;
 # - a locally made CA and a server certificate for those names, in $AZURE_STUB_STATE/tls (default
@@ -12,7 +12,6 @@ tls=$state/tls
 mkdir -p "$tls"
 
 ln -sf "$here/az/az" /usr/local/bin/az
-ln -sf "$here/az/az" /usr/local/bin/az.cmd
 
 grep -q "ch001.techid.example" /etc/hosts || echo "127.0.0.1 ch001.techid.example" >> /etc/hosts
 grep -q "graph.microsoft.com" /etc/hosts || \

@@ -66,8 +66,11 @@ namespace Telreria
         {
             // Matching ignores case; any unknown string gives Unspecified, which Log treats as
             // Info.
-            switch (value.ToLower())
+            switch (value.ToLowerInvariant())
             {
+                case "verbose":
+                    return LogLevels.Verbose;
+
                 case "trace":
                     return LogLevels.Trace;
 
@@ -272,24 +275,22 @@ namespace Telreria
             // Frame 1 is the caller; NoInlining keeps this method's own frame from folding into
             // it.
             var methodBase = stackTrace.GetFrame(1).GetMethod();
-            // The logLevel argument is not used; the message goes out as Unspecified, which Log
-            // treats as Info.
-            Log(methodBase.DeclaringType?.Name + "::" + methodBase.Name + " - Start", LogLevels.Unspecified);
+            Log(methodBase.DeclaringType?.Name + "::" + methodBase.Name + " - Start", logLevel);
         }
 
         public void LogMethodCallEnd(LogLevels logLevel = LogLevels.Trace)
         {
             var stackTrace = new System.Diagnostics.StackTrace();
             var methodBase = stackTrace.GetFrame(1).GetMethod();
-            Log(methodBase.DeclaringType?.Name + "::" + methodBase.Name + " - End", LogLevels.Unspecified);
+            Log(methodBase.DeclaringType?.Name + "::" + methodBase.Name + " - End", logLevel);
         }
 
         public void LogException(Exception ex, LogLevels logLevel = LogLevels.Trace)
         {
             var stackTrace = new System.Diagnostics.StackTrace();
             var methodBase = stackTrace.GetFrame(1).GetMethod();
-            Log($"{methodBase.DeclaringType?.Name}::{methodBase.Name} - Exception {ex.Message}", LogLevels.Unspecified);
-            Log(ex.StackTrace, LogLevels.Unspecified);
+            Log($"{methodBase.DeclaringType?.Name}::{methodBase.Name} - Exception {ex.Message}", logLevel);
+            Log(ex.StackTrace, logLevel);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -304,9 +305,7 @@ namespace Telreria
             {
                 var sb = new StringBuilder();
                 GetMembersAsString(obj, sb);
-                // The member dump and end marker always log at Unspecified, while single-line
-                // values use the given level.
-                Log($"  Parameter {name}{Environment.NewLine}{sb}{name}{Environment.NewLine}  End of {name}", LogLevels.Unspecified);
+                Log($"  Parameter {name}{Environment.NewLine}{sb}  End of {name}", logLevel);
             }
         }
 

@@ -149,11 +149,13 @@ namespace Telreria
 			public string AccountType = "";
 			public List<string> Groups = new List<string>();
 			/// <summary>
-			/// The indexer throws KeyNotFoundException when AccountType is not a key in
-			/// AccountTypeDescriptions. Domain.AccountTypeDescription checks the key first and
-			/// falls back to "Unknown"; this property does not.
+			/// Like Domain.AccountTypeDescription, an AccountType that is not a key in
+			/// AccountTypeDescriptions gives "Unknown".
 			/// </summary>
-			public string TypeDescription => Consts.AccountType.AccountTypeDescriptions[this.AccountType ?? ""];
+			public string TypeDescription =>
+				AccountType != null && Consts.AccountType.AccountTypeDescriptions.ContainsKey(AccountType)
+				? Consts.AccountType.AccountTypeDescriptions[this.AccountType ?? ""]
+				: "Unknown";
 			public override bool Equals(object obj)
 			{
 				if (obj is Right dmg)

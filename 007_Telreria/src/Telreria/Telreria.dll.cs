@@ -44,7 +44,8 @@ public class JSON
     public static void Serialize<T>(System.IO.StreamWriter sw, T input)
     {
         // Writes straight to the base stream and bypasses the writer's buffer, so any text already
-        // buffered in sw can land after the JSON unless it is flushed first.
+        // buffered in sw is flushed first.
+        sw.Flush();
         System.Text.Json.JsonSerializer.Serialize(sw.BaseStream, input, typeof(T),DefaultJSONOptions);
     }
 
@@ -199,10 +200,9 @@ internal class LocalDataStore
         // The registry key APIs take paths relative to the hive, so the "HKEY_LOCAL_MACHINE\"
         // prefix used by Registry.GetValue/SetValue is stripped.
         string path = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : "");
-        // Opens the 64-bit view explicitly, so a 32-bit process still reads the same keys that
-        // these methods enumerate.
+        // Opens the process's default view, the one SetStringValue writes and GetStringValue reads.
         using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
-                   Microsoft.Win32.RegistryView.Registry64))
+                   Microsoft.Win32.RegistryView.Default))
         {
             using (var rkey = baseKey.OpenSubKey(path))
             {
@@ -220,7 +220,7 @@ internal class LocalDataStore
 
         string path = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : "");
         using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
-                   Microsoft.Win32.RegistryView.Registry64))
+                   Microsoft.Win32.RegistryView.Default))
         {
             using (var rkey = baseKey.OpenSubKey(path))
             {
@@ -248,7 +248,7 @@ internal class LocalDataStore
 
         string path = RegistryLocation.Replace(@"HKEY_LOCAL_MACHINE\", "") + (category != "" ? @"\" + category : "");
         using (var baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
-                   Microsoft.Win32.RegistryView.Registry64))
+                   Microsoft.Win32.RegistryView.Default))
         {
             using (var rkey = baseKey.OpenSubKey(path))
             {
@@ -462,7 +462,7 @@ internal class LocalDataStore
         // Copy values
         foreach (string valueName in sourceKey.GetValueNames())
         {
-            object value = sourceKey.GetValue(valueName);
+            object value = sourceKey.GetValue(valueName, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames);
             // The kind is copied together with the data, so a DWORD stays a DWORD rather than
             // being converted to a string.
             Microsoft.Win32.RegistryValueKind kind = sourceKey.GetValueKind(valueName);
@@ -483,8 +483,7 @@ internal class LocalDataStore
     public static void CopyRegistryKey(string sourcePath, string destPath,
                                       Microsoft.Win32.RegistryHive hive = Microsoft.Win32.RegistryHive.LocalMachine)
     {
-        // Uses RegistryView.Default, unlike the readers that force Registry64, so in a 32-bit
-        // process the copy can target the redirected view.
+        // Uses RegistryView.Default, like the readers and writers above.
         using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, Microsoft.Win32.RegistryView.Default
         ))
         using (Microsoft.Win32.RegistryKey sourceKey = baseKey.OpenSubKey(sourcePath))

@@ -558,6 +558,11 @@ namespace ZenleZo.EntraID.Installer
                 }
                 Console.WriteLine("Take over worked.");
             }
+            else if (!ret.Success)
+            {
+                Console.WriteLine("Registering the domain failed: " + ret.Message);
+                return;
+            }
 
             // The app registration and its admin role are created only after the DomainGuid is
             // claimed or taken over. This avoids leaving an unused registration behind when the
@@ -777,7 +782,7 @@ namespace ZenleZo.EntraID.Installer
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = whereExec,
-                        Arguments = "az.cmd",
+                        Arguments = whereExec == "where" ? "az.cmd" : "az",
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
