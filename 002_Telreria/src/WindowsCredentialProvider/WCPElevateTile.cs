@@ -336,9 +336,9 @@ namespace Telreria.WindowsCredentialProvider
             if (null != pcpce)
             {
                 credentialProviderCredentialEvents = pcpce;
-                // This reference is held until UnAdvise, which releases it, so the two calls must
-                // stay paired.
-                Marshal.AddRef(Marshal.GetIUnknownForObject(pcpce));
+                // The one reference GetIUnknownForObject adds is held until UnAdvise, which
+                // releases it, so the two calls must stay paired.
+                Marshal.GetIUnknownForObject(pcpce);
             }
 
             return HResultValues.S_OK;
@@ -350,7 +350,10 @@ namespace Telreria.WindowsCredentialProvider
 
             if (null != credentialProviderCredentialEvents)
             {
-                Marshal.Release(Marshal.GetIUnknownForObject(credentialProviderCredentialEvents));
+                // Releases the reference this call adds and the one Advise holds.
+                IntPtr unknown = Marshal.GetIUnknownForObject(credentialProviderCredentialEvents);
+                Marshal.Release(unknown);
+                Marshal.Release(unknown);
                 credentialProviderCredentialEvents = null;
             }
 
@@ -448,6 +451,7 @@ namespace Telreria.WindowsCredentialProvider
 
             ppsz = string.Empty;
 
+            lock (this.FieldStringValues)
             if (this.FieldStringValues.ContainsKey(dwFieldID))
             {
                 ppsz = this.FieldStringValues[dwFieldID];
@@ -494,6 +498,8 @@ namespace Telreria.WindowsCredentialProvider
             Log.LogParameter(nameof(psz), psz);
 
 
+            // LogonUI and the polling thread both set fields, so the dictionary is locked.
+            lock (this.FieldStringValues)
             if (!this.FieldStringValues.ContainsKey(dwFieldID))
             {
                 this.FieldStringValues.Add(dwFieldID, psz);
@@ -533,11 +539,10 @@ namespace Telreria.WindowsCredentialProvider
         }
 
         /// <summary>
-        /// The status blocks below are checked in sequence against currentRequest.
-        /// SendAndCheckRequest may change that status in between, so a call that sends the initial
-        /// request can fall into the pending, approved or denied block in the same pass. Any path
-        /// that reaches the end returns CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt
-        /// open.
+        /// The status blocks below are checked in sequence against currentRequest. A call that
+        /// sends the initial request, or asks again about a pending one, returns S_OK with its wait
+        /// text; the polling thread picks up the answer. Any path that reaches the end returns
+        /// CPGSR_NO_CREDENTIAL_NOT_FINISHED, which keeps the prompt open.
         /// </summary>
         public int GetSerialization(out _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE pcpgsr,
                             out _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs,
@@ -564,6 +569,7 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Request sent, please wait...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
+                    return HResultValues.S_OK;
                 }
 
 
@@ -576,6 +582,7 @@ namespace Telreria.WindowsCredentialProvider
                     pcpcs = default;
                     ppszOptionalStatusText = "Still waiting for response...";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
+                    return HResultValues.S_OK;
                 }
 
                 if (this.currentRequest?.Status == Consts.ElevateRequestStatus.approved)
