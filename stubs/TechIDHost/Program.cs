@@ -1,6 +1,6 @@
 // STAND-IN for the product's central server, TechIDHost (the maker's own service, which commands the
 // agents and can't be had here). It serves, on 127.0.0.1 only, the endpoints that TechIDHost
-// (001 GetEnrolled.g.cs), HttpHelper and the setup's Installer call. Posted data is kept in memory per
+// (001 TechIDHost.g.cs), HttpHelper and the setup's Installer call. Posted data is kept in memory per
 // ClientGuid and DomainGuid; what the real server holds from its portal (techs and their public keys,
 // client options, images, word list, releases, the Azure primary key) is read from a data folder.
 // A request whose ClientGuid is not the data folder's gets 401 (time, images and releases are public).
