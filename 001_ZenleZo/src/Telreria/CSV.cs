@@ -54,15 +54,15 @@ namespace Telreria
             JsonElement root = JsonSerializer.SerializeToDocument(o).RootElement;
             IEnumerable<JsonElement> rows = root.EnumerateArray();
 
-            string nl = Environment.NewLine ?? "";
+            string nl = Environment.NewLine;
 
             List<string> lines =
             [
                 rows.Any() ? string.Join(sep, rows.First().EnumerateObject().Select(item => Escape(item.Name))) : string.Empty,
-                .. rows.Select(root => string.Join(sep, root.EnumerateObject().Select(item => Escape(item.Value.ToString()))))
+                .. rows.Select(row => string.Join(sep, row.EnumerateObject().Select(item => Escape(item.Value.ToString()))))
             ];
 
-            return string.Join(nl, [.. lines]);
+            return string.Join(nl, lines);
         }
 
         public static List<List<string>> Parse(string data, out List<string> bad)

@@ -118,7 +118,6 @@ namespace Telreria
                         if (response.IsSuccessStatusCode)
                         {
                             Console.WriteLine($"Upload succeeded: {response.StatusCode}");
-                            string serverResult = response.Headers.Location?.ToString();
                             return true;
                         }
                         else

@@ -86,7 +86,7 @@ namespace ZenleZo.Windows.Setup {
             }
             _contentLoaded = true;
             this.Startup += this.AppOnStartup;
-            System.Uri resourceLocater = new System.Uri("/TechIDAgent.Windows.Setup;V7.009.0.0;component/app.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/TechIDAgent.Windows.Setup;v7.9.0.0;component/app.xaml", System.UriKind.Relative);
             
             #line 1 "..\..\..\App.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);

@@ -20,22 +20,10 @@ namespace ZenleZo.Windows.Setup {
             {
                 InputRestriction.None => true,
                 InputRestriction.AlphaNumeric => input.All(char.IsAsciiLetterOrDigit),
-                InputRestriction.AlphaNumericList => input.All(ch =>
-                {
-                    return char.IsAsciiLetterOrDigit(ch) || ch == ',';
-                }),
-                InputRestriction.Numeric => input.All(ch =>
-                {
-                    return ch != ' ' && char.IsAsciiDigit(ch);
-                }),
-                InputRestriction.NumericList => input.All(ch =>
-                {
-                    return ch != ' ' && char.IsAsciiDigit(ch) || ch == ',';
-                }),
-                InputRestriction.Guid => input.All(ch =>
-                {
-                    return ch != ' ' && char.IsAsciiLetterOrDigit(ch) || ch == '-';
-                }),
+                InputRestriction.AlphaNumericList => input.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == ','),
+                InputRestriction.Numeric => input.All(char.IsAsciiDigit),
+                InputRestriction.NumericList => input.All(ch => char.IsAsciiDigit(ch) || ch == ','),
+                InputRestriction.Guid => input.All(ch => char.IsAsciiLetterOrDigit(ch) || ch == '-'),
                 _ => throw new NotImplementedException()
             };
         }

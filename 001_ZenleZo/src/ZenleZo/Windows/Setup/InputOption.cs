@@ -41,9 +41,7 @@ namespace ZenleZo.Windows.Setup
 
                 App.Log.Add($"{this}: {data} -> {value}", BasicLogger.LogLevels.Trace);
 
-                // The null fallback is never reached, because TrimStart above has already
-                // dereferenced value.
-                data = value ?? "";
+                data = value;
 
                 OnPropertyChanged(nameof(Value));
                 OnPropertyChanged(nameof(CommandString));
@@ -106,7 +104,7 @@ namespace ZenleZo.Windows.Setup
         /// Whitespace-only or restriction-failing text counts as unset, so the option drops out of
         /// the command.
         /// </summary>
-        public override bool IsSet => !String.IsNullOrWhiteSpace(this.Value.Trim()) && this.IsInputValid;
+        public override bool IsSet => !String.IsNullOrWhiteSpace(this.Value) && this.IsInputValid;
 
 
         public override string CommandString => base.CommandString + " " + FormatInputForCommandLine(Value);

@@ -115,7 +115,7 @@ namespace ZenleZo.Windows.Setup
         /// <summary>
         /// The current run's cancellation source, usually null.
         /// </summary>
-        public CancellationTokenSource? cancellation { get; private set; } = null;
+        public CancellationTokenSource? Cancellation { get; private set; } = null;
 
         /// <summary>
         /// Event for processing a queued job.
@@ -129,14 +129,14 @@ namespace ZenleZo.Windows.Setup
             // onFailure or onCancel.
             if (IsBusy) return;
 
-            cancellation = new();
+            Cancellation = new();
             // The token source exists before IsBusy raises BusyChanged, so a handler can already
             // cancel it.
             IsBusy = true;
 
             try
             {
-                await work(cancellation.Token);
+                await work(Cancellation.Token);
             }
             catch (OperationCanceledException)
             {
@@ -157,8 +157,8 @@ namespace ZenleZo.Windows.Setup
                 CurrentStep = "";
                 ProgressValue = 0;
 
-                cancellation?.Dispose();
-                cancellation = null;
+                Cancellation?.Dispose();
+                Cancellation = null;
             }
         }
 
@@ -302,14 +302,11 @@ namespace ZenleZo.Windows.Setup
 
             WriteLog("Searching for an existing TechIDAgent.Windows installation");
 
-            ExistingInstall? found = null;
-
             // Exceptions from the scan are rethrown to the caller because no onFailure is given.
             // ExistingInstall is set only by a scan that ran, so a skipped scan keeps the last one.
             await RunAsync(work: async (ct) =>
             {
-                found = await Installer.ScanForExistingInstall(ct);
-                this.ExistingInstall = found;
+                this.ExistingInstall = await Installer.ScanForExistingInstall(ct);
             });
         }
     }

@@ -111,7 +111,7 @@ namespace ZenleZo.Windows.Setup
 
             // Replaces merged dictionary slot 1, so the application resources must keep the theme
             // dictionary at that index.
-            System.Windows.Application.Current.Resources.MergedDictionaries[1].Source = new Uri($"/Themes/{style}.xaml", UriKind.Relative);
+            System.Windows.Application.Current.Resources.MergedDictionaries[App.ThemeDictionaryIndex].Source = new Uri($"/Themes/{style}.xaml", UriKind.Relative);
         }
 
         public static void ToggleTheme()

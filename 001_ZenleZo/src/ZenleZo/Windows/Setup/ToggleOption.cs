@@ -182,7 +182,7 @@ namespace ZenleZo.Windows.Setup
             if (Dependency == cmd)
                 State = cmd.IsSet;
 
-            else if (cmd is InputOption _ && !cmd.IsSet)
+            else if (cmd is InputOption && !cmd.IsSet)
                 return; // special behaviour to make inputs not toggle us ON if they're empty.
 
             else if (!State)

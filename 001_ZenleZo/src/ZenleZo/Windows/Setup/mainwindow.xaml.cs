@@ -152,7 +152,7 @@ namespace ZenleZo.Windows.Setup
         }
         private async void MainWindowRoot_ExportScriptClick(object sender, RoutedEventArgs e)
         {
-            if (InstallModel is not { } vm)
+            if (InstallModel is null)
             {
                 ShowError("Error", "Invalid installation model state. Contact Northwind Labs support.");
                 return;
@@ -162,7 +162,7 @@ namespace ZenleZo.Windows.Setup
         }
         private async void MainWindowRoot_InstallClick(object sender, RoutedEventArgs e)
         {
-            if (InstallModel is not { } vm)
+            if (InstallModel is null)
             {
                 ShowError("Error", "Invalid installation model state. Contact Northwind Labs support.");
                 return;
@@ -184,7 +184,7 @@ namespace ZenleZo.Windows.Setup
         {
             // Both the model and its cancellation source may be null, for example before startup
             // or when no install is running.
-            InstallModel?.cancellation?.Cancel();
+            InstallModel?.Cancellation?.Cancel();
         }
 
         

@@ -1,5 +1,4 @@
 using Telreria.Shared.REST;
-using static ZenleZo.Windows.Setup.Install.AgentPayload;
 
 namespace ZenleZo.Windows.Setup.Install;
 

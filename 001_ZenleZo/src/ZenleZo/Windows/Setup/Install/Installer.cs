@@ -53,7 +53,7 @@ public class Installer
     /// </summary>
     public async Task<ExistingInstall?> ScanForExistingInstall(CancellationToken ct)
     {
-        using var cancelled = ct.Register(async () =>
+        using var cancelled = ct.Register(() =>
         {
             Log("Scan cancelled.", Telreria.BasicLogger.LogLevels.Info);
         });
@@ -96,7 +96,7 @@ public class Installer
         }
         catch (Exception e)
         {
-            Log($"Scan failed.", Telreria.BasicLogger.LogLevels.Warning);
+            Log("Scan failed.", Telreria.BasicLogger.LogLevels.Warning);
             Log($"Caused by {e}", Telreria.BasicLogger.LogLevels.Warning);
             throw;
         }
@@ -159,8 +159,8 @@ public class Installer
             // Step is called before the await, so the bar reports a phase as it starts rather than
             // when it finishes.
             Step("Initializing connection to server...", configSteps);
-            var techIDHostCommand = (InputOption)options.Commands.First(x => x.Command == "clientguid");
-            var clientguid = techIDHostCommand.Value;
+            var clientGuidOption = (InputOption)options.Commands.First(x => x.Command == "clientguid");
+            var clientguid = clientGuidOption.Value;
             // The host object is built here only to surface connection errors early;
             // FetchReleaseInfoForClient constructs its own.
             _ = await Task.Run(() => new Telreria.Shared.REST.TechIDHost(clientguid, ""), ct);
@@ -273,10 +273,10 @@ public class Installer
         {
             stepIndex = 0;
             stepTotal = 3;
-            Log($"Install failed.", Telreria.BasicLogger.LogLevels.Warning);
+            Log("Install failed.", Telreria.BasicLogger.LogLevels.Warning);
             Log($"Caused by {e}", Telreria.BasicLogger.LogLevels.Warning);
             Log("Attempting rollback.", Telreria.BasicLogger.LogLevels.Info);
-            Step($"Install failed, rolling back service...", 1);
+            Step("Install failed, rolling back service...", 1);
             await DoRollback();
             Step("Rollback complete", 2);
             throw;
@@ -305,8 +305,8 @@ public class Installer
     public async Task<string> BuildScript(IEnumerable<ICommandLineOption> commands, CancellationToken ct)
 
     {
-        var techIDHostCommand = (InputOption)commands.First(x => x.Command == "clientguid");
-        var clientguid = techIDHostCommand.Value;
+        var clientGuidOption = (InputOption)commands.First(x => x.Command == "clientguid");
+        var clientguid = clientGuidOption.Value;
         var releaseInfo = await FetchReleaseInfoForClient(clientguid, ct);
 
         var downloadUrl = releaseInfo["DownloadURL"].ToString() ?? "";
