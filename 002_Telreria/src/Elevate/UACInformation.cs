@@ -42,7 +42,7 @@ namespace Telreria.Elevate
         /// The default discards every message, so logging stays silent until a caller assigns its
         /// own delegate.
         /// </summary>
-        public static Action<string> DefaultDebugLog = (msg=>{ return; });
+        public static Action<string> DefaultDebugLog = msg => { };
 	}
 
 }
