@@ -12,12 +12,12 @@ namespace Telreria.WindowsCredentialProvider
         /// <summary>
         /// NoInlining keeps this a distinct call frame even though its body is empty.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogParameter(string name, object obj)
         {
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogMethodCall()
         {
         }

@@ -15,7 +15,7 @@ using Windows.Interop;
 namespace Telreria.WindowsCredentialProvider
 {
     [ComVisible(true)]
-    [Guid("92f6b095-1310-43bd-85de-b5cd461098af")]
+    [Guid(IDs.ElevateTile)]
     [ClassInterface(ClassInterfaceType.None)]
     public sealed class WCPElevateTile : ICredentialProviderCredential
     {
@@ -35,7 +35,7 @@ namespace Telreria.WindowsCredentialProvider
         
         [DllImport("ole32.dll", ExactSpelling = true)]
         internal static extern int CoInitializeEx(IntPtr pvReserved, uint dwCoInit);
-        [System.Runtime.InteropServices.DllImport("ole32.dll", ExactSpelling = true)]
+        [DllImport("ole32.dll", ExactSpelling = true)]
         internal static extern void CoUninitialize();
 
         internal const uint COINIT_MULTITHREADED = 0x0;
@@ -52,7 +52,7 @@ namespace Telreria.WindowsCredentialProvider
         /// </summary>
         public Dictionary<uint, string> FieldStringValues = new Dictionary<uint, string>()
         {
-            { 2,""} // reason field
+            { IndexReason, "" }
         };
 
         private volatile bool Poll;
@@ -208,12 +208,12 @@ namespace Telreria.WindowsCredentialProvider
                         // Only continue to poll if the thread should exist (not reset) and the currentRequest still exists.
                         if (!Poll)
                         {
-                            Log.Log($"Exiting PollingFunction due to Poll false.", BasicLogger.LogLevels.Unspecified);
+                            Log.Log("Exiting PollingFunction due to Poll false.", BasicLogger.LogLevels.Unspecified);
                             break;
                         }
                         if (this.currentRequest == null)
                         {
-                            Log.Log($"Exiting PollingFunction due to currentRequest == null.", BasicLogger.LogLevels.Unspecified);
+                            Log.Log("Exiting PollingFunction due to currentRequest == null.", BasicLogger.LogLevels.Unspecified);
                             break;
                         }
                         Log.Log($"PollingFunction currentRequest.Status({this.currentRequest.Status}).", BasicLogger.LogLevels.Unspecified);
@@ -233,7 +233,7 @@ namespace Telreria.WindowsCredentialProvider
                     }
                     catch (ThreadAbortException ex)
                     {
-                        Log.Log($"PollingFunction exiting due to ThreadAbortException", BasicLogger.LogLevels.Unspecified);
+                        Log.Log("PollingFunction exiting due to ThreadAbortException", BasicLogger.LogLevels.Unspecified);
                         break;
                     }
                     catch (Exception ex)
@@ -264,11 +264,11 @@ namespace Telreria.WindowsCredentialProvider
             string message = "";
             try
             {
-                using (TwoPipeClient tpc = new TwoPipeClient("TechIDAgent.ELEVATE"))
+                using (TwoPipeClient tpc = new TwoPipeClient(Consts.AgentPipeNameElevate))
                 {
                     if (this.currentRequest == null)
                     {
-                        Log.Log($"Pipe: Asking initial.", BasicLogger.LogLevels.Unspecified);
+                        Log.Log("Pipe: Asking initial.", BasicLogger.LogLevels.Unspecified);
                         currentRequest = new RESTData.ElevateRequest()
                         {
                             Reason = FieldStringValues[IndexReason],
@@ -277,7 +277,7 @@ namespace Telreria.WindowsCredentialProvider
                     }
                     else
                     {
-                        Log.Log($"Pipe: Asking again.", BasicLogger.LogLevels.Unspecified);
+                        Log.Log("Pipe: Asking again.", BasicLogger.LogLevels.Unspecified);
                     }
 
                     var jsonToSend = JSON.Serialize(currentRequest);
@@ -289,26 +289,26 @@ namespace Telreria.WindowsCredentialProvider
                 var response = JSON.Deserialize<RESTData.ElevateRequest>(message);
                 if (response != null)
                 {
-                    Log.Log($"Checking agentresponse.", BasicLogger.LogLevels.Unspecified);
+                    Log.Log("Checking agentresponse.", BasicLogger.LogLevels.Unspecified);
                     currentRequest = response;
                     Log.Log($"Pipe: Response status({response.Status}) with Message({response.Message})", BasicLogger.LogLevels.Unspecified);
                     if (response.Status == Consts.ElevateRequestStatus.approved)
                     {
-                        SetStringValueAndUpdate(IndexFeedbackText, $"Request approved: " + response.Message);
+                        SetStringValueAndUpdate(IndexFeedbackText, "Request approved: " + response.Message);
                         return true;
                     }
                     if (response.Status == Consts.ElevateRequestStatus.denied)
                     {
-                        SetStringValueAndUpdate(IndexFeedbackText, $"Request denied: " + response.Message);
+                        SetStringValueAndUpdate(IndexFeedbackText, "Request denied: " + response.Message);
                         return true;
                     }
 
                     // Send started and we're not polling, start polling...
-                    if ((Poll == false))
+                    if (!Poll)
                     {
                         Poll = true;
                         Log.Log("Starting Thread", BasicLogger.LogLevels.Unspecified);
-                        PollingThread = new Thread(new ThreadStart(PollingFunction));
+                        PollingThread = new Thread(PollingFunction);
                         PollingThread.IsBackground = true;
                         PollingThread.Start();
                     }
@@ -589,7 +589,7 @@ namespace Telreria.WindowsCredentialProvider
                 {
                     // Polling is stopped before credentials are handed out, so the thread cannot
                     // overwrite currentRequest while it is being read and cleared.
-                    StopThead();
+                    StopThread();
 
                     // Otherwise, the request is approved
                     if ((string.IsNullOrEmpty(this.currentRequest.AdminUserName)) || (string.IsNullOrEmpty(this.currentRequest.AdminPassword)))
@@ -615,7 +615,7 @@ namespace Telreria.WindowsCredentialProvider
                     currentRequest = null; // Reset the state for next time...
 
                     // Box UserName as domain (local) or username@domain
-                    if ((username.Contains("\\") == false) && (username.Contains("@") == false))
+                    if (!username.Contains("\\") && !username.Contains("@"))
                     {
                         username = Environment.MachineName + "\\" + username;
                     }
@@ -637,7 +637,7 @@ namespace Telreria.WindowsCredentialProvider
                         {
                             ppszOptionalStatusText = string.Empty;
                             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
-                            pcpcs.clsidCredentialProvider = Guid.Parse("df9eb5ba-c8f9-4fbb-a553-66fb09f4bc4d");
+                            pcpcs.clsidCredentialProvider = Guid.Parse(IDs.Elevate);
                             // The packed buffer is passed to the caller in the serialization, so
                             // it is not freed on this path.
                             pcpcs.rgbSerialization = packedbuffer;
@@ -661,7 +661,7 @@ namespace Telreria.WindowsCredentialProvider
                 // If the request was denied, there are no credentials to serialise
                 if (this.currentRequest?.Status == Consts.ElevateRequestStatus.denied)
                 {
-                    StopThead();
+                    StopThread();
                     
                     Log.Log("Request denied", BasicLogger.LogLevels.Unspecified);
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED;
@@ -726,7 +726,7 @@ namespace Telreria.WindowsCredentialProvider
         /// that, and only aborts the thread if it is still alive afterwards. Join then waits for
         /// the thread to finish, so PollingThread is null only once no polling is running.
         /// </summary>
-        public void StopThead()
+        public void StopThread()
         {
             Log.LogMethodCall();
 
@@ -767,10 +767,10 @@ namespace Telreria.WindowsCredentialProvider
             string companyName = null;
             try
             {
-                using (TwoPipeClient client = new TwoPipeClient("TechIDAgent.ELEVATEBRANDING"))
+                using (TwoPipeClient client = new TwoPipeClient(Consts.AgentPipeNameBranding))
                 {
-                    companyName = client.SendAndReceive("CompanyName", 5000);
-                    ElevateIcon = client.SendAndReceive("ElevateIcon", 5000);
+                    companyName = client.SendAndReceive(Consts.Branding.CompanyName, 5000);
+                    ElevateIcon = client.SendAndReceive(Consts.Branding.ElevateIcon, 5000);
                 }
             } catch(Exception ex)
             {
