@@ -36,7 +36,7 @@ namespace TechIDNotify.Tests
                 Assert.False(Field<Button>(form, "OkButton").Visible);
                 // No agent answers the branding pipe: the title and logo stay the defaults.
                 Assert.StartsWith("DorriRia (", form.Text);
-                Assert.NotNull(Field<PictureBox>(form, "pictureBox1").Image);
+                Assert.NotNull(Field<PictureBox>(form, "LogoPictureBox").Image);
             }
         }
 

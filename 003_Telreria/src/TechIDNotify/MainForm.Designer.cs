@@ -20,8 +20,8 @@ namespace TechIDNotify
             this.LaterButton = new System.Windows.Forms.Button();
             this.RunButton = new System.Windows.Forms.Button();
             this.OkButton = new System.Windows.Forms.Button();
-            this.pictureBox1 = new System.Windows.Forms.PictureBox();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            this.LogoPictureBox = new System.Windows.Forms.PictureBox();
+            ((System.ComponentModel.ISupportInitialize)(this.LogoPictureBox)).BeginInit();
             this.SuspendLayout();
             // 
             // MessageLabel
@@ -69,23 +69,23 @@ namespace TechIDNotify
             this.OkButton.UseVisualStyleBackColor = true;
             this.OkButton.Click += new System.EventHandler(this.OkButton_Click);
             // 
-            // pictureBox1
+            // LogoPictureBox
             // 
-            this.pictureBox1.Image = global::TechIDNotify.Properties.Resources.dorriria_logo;
-            this.pictureBox1.ImageLocation = "";
-            this.pictureBox1.Location = new System.Drawing.Point(12, 9);
-            this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.Size = new System.Drawing.Size(127, 84);
-            this.pictureBox1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
-            this.pictureBox1.TabIndex = 4;
-            this.pictureBox1.TabStop = false;
+            this.LogoPictureBox.Image = global::TechIDNotify.Properties.Resources.dorriria_logo;
+            this.LogoPictureBox.ImageLocation = "";
+            this.LogoPictureBox.Location = new System.Drawing.Point(12, 9);
+            this.LogoPictureBox.Name = "LogoPictureBox";
+            this.LogoPictureBox.Size = new System.Drawing.Size(127, 84);
+            this.LogoPictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
+            this.LogoPictureBox.TabIndex = 4;
+            this.LogoPictureBox.TabStop = false;
             // 
             // MainForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(602, 154);
-            this.Controls.Add(this.pictureBox1);
+            this.Controls.Add(this.LogoPictureBox);
             this.Controls.Add(this.OkButton);
             this.Controls.Add(this.RunButton);
             this.Controls.Add(this.LaterButton);
@@ -98,7 +98,7 @@ namespace TechIDNotify
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "DorriRia";
             this.TopMost = true;
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.LogoPictureBox)).EndInit();
             this.ResumeLayout(false);
 
         }
@@ -107,6 +107,6 @@ namespace TechIDNotify
         private System.Windows.Forms.Button LaterButton;
         private System.Windows.Forms.Button RunButton;
         private System.Windows.Forms.Button OkButton;
-        private System.Windows.Forms.PictureBox pictureBox1;
+        private System.Windows.Forms.PictureBox LogoPictureBox;
     }
 }

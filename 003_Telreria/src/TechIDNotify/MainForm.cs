@@ -27,17 +27,12 @@ namespace TechIDNotify
 
             if (loglevel != "")
             {
-                int x;
                 // A numeric LogLevel value is ignored; only a level name changes the level.
-                if (Int32.TryParse(loglevel, out x))
-                {
-                    // do nothing
-                }
-                else
+                if (!int.TryParse(loglevel, out _))
                 {
                     BasicLogger.LogLevels logLevel = BasicLogger.LogLevelFromString(loglevel);
-                    // Unrecognised names map to Unspecified (0) and leave the level unchanged.
-                    if (logLevel != 0) BasicLogger.CurrentLogLevel = logLevel;
+                    // Unrecognised names map to Unspecified and leave the level unchanged.
+                    if (logLevel != BasicLogger.LogLevels.Unspecified) BasicLogger.CurrentLogLevel = logLevel;
                 }
             }
 
@@ -142,12 +137,12 @@ namespace TechIDNotify
                 string companyName = null;
                 string iconPath = null;
 
-                using (var pipeClient = new TwoPipeClient("TechIDAgent.ELEVATEBRANDING"))
+                using (var pipeClient = new TwoPipeClient(Consts.AgentPipeNameBranding))
                 {
                     // Both queries go over the one connection, in this order. Any failure keeps
                     // the default title and logo.
-                    companyName = pipeClient.SendAndReceive("CompanyName", 5000);
-                    iconPath = pipeClient.SendAndReceive("ElevateIcon", 5000);
+                    companyName = pipeClient.SendAndReceive(Consts.Branding.CompanyName, 5000);
+                    iconPath = pipeClient.SendAndReceive(Consts.Branding.ElevateIcon, 5000);
                 }
 
                 // For example, a name "X" makes the title "X (DorriRia (version))".
@@ -155,7 +150,7 @@ namespace TechIDNotify
                     this.Text = companyName + " (" + Text + ")";
 
                 if (TryLoadBrandingImage(iconPath, out var img))
-                    pictureBox1.Image = img;
+                    LogoPictureBox.Image = img;
             }
             catch (Exception ex)
             {

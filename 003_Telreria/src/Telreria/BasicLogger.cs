@@ -215,9 +215,9 @@ namespace Telreria
                 RotationCheckCount = 0;
                 CheckCreateLoggingDirectory();
 
-                var x = Directory.EnumerateFiles(LogRoot);
+                var files = Directory.EnumerateFiles(LogRoot);
                 // An empty log directory gets a header file at once.
-                if (x.Count() == 0 && LogToFile)
+                if (files.Count() == 0 && LogToFile)
                 {
                     MarkNewLog();
                 }
@@ -248,9 +248,9 @@ namespace Telreria
         {
             if (!LogToFile) return;
             // Matches the rotated copies named by RotateLogs.
-            var x = Directory.EnumerateFiles(LogRoot, Path.GetFileName(LogFilePathPrefix) + ".*.log");
+            var files = Directory.EnumerateFiles(LogRoot, Path.GetFileName(LogFilePathPrefix) + ".*.log");
             DateTime compressTimePoint = DateTime.Now.AddDays(-DaysToKeepLogsUncompressed);
-            foreach (var f in x)
+            foreach (var f in files)
             {
                 // For example, with the 7-day default, a rotated copy last written 8 days ago is
                 // compressed and its .log removed.
@@ -266,9 +266,9 @@ namespace Telreria
         public void DeleteOlderLogs()
         {
             if (!LogToFile) return;
-            var x = Directory.EnumerateFiles(LogRoot, Path.GetFileName(LogFilePathPrefix) + ".*.log.gz");
+            var files = Directory.EnumerateFiles(LogRoot, Path.GetFileName(LogFilePathPrefix) + ".*.log.gz");
             DateTime deleteTimePoint = DateTime.Now.AddDays(-DaysToKeepLogsCompressed);
-            foreach (var f in x)
+            foreach (var f in files)
             {
                 // With the 180-day default, a compressed copy last written more than 180 days ago
                 // is deleted.
@@ -338,8 +338,8 @@ namespace Telreria
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LogParameter(string name, object obj, LogLevels logLevel = LogLevels.Trace)
         {
-            var cast = obj?.GetType() ?? typeof(object);
-            if (cast.IsPrimitive || obj is string || obj is decimal ||
+            var type = obj?.GetType() ?? typeof(object);
+            if (type.IsPrimitive || obj is string || obj is decimal ||
                 obj is DateTime || obj is Guid || obj is Enum)
             {
                 Log($"  Parameter {name} : {obj}", logLevel);

@@ -430,10 +430,10 @@ namespace Telreria
         {
             // The multiplier starts with 1024D so the product is computed in double and never
             // overflows int.
-            if (v > (1024D* 1024 * 1024 * 1024)) return ((double)(v / (1024D* 1024 * 1024 * 1024))).ToString("0.0") + " Tb";
-            if (v > (1024D * 1024 * 1024)) return ((double)(v / (1024D* 1024 * 1024))).ToString("0.0") + " Gb";
-            if (v > (1024 * 1024)) return ((double)(v / (1024 * 1024))).ToString("0.0") + " Mb";
-            if (v > 1024) return ((double)(v / 1024)).ToString("0.0")+" Kb";
+            if (v > (1024D* 1024 * 1024 * 1024)) return (v / (1024D* 1024 * 1024 * 1024)).ToString("0.0") + " Tb";
+            if (v > (1024D * 1024 * 1024)) return (v / (1024D* 1024 * 1024)).ToString("0.0") + " Gb";
+            if (v > (1024 * 1024)) return (v / (1024 * 1024)).ToString("0.0") + " Mb";
+            if (v > 1024) return (v / 1024).ToString("0.0")+" Kb";
 
             return ((int)v).ToString() + "b";
         }

@@ -42,9 +42,7 @@ namespace Telreria
 
         public static string Serialize<T>(T input)
         {
-            var str = System.Text.Json.JsonSerializer.Serialize<T>(input, options: DefaultJSONOptions);
-
-            return str;
+            return JsonSerializer.Serialize<T>(input, options: DefaultJSONOptions);
         }
 
         public static void Serialize<T>(StreamWriter sw, T input)
@@ -60,9 +58,7 @@ namespace Telreria
             // Copies the defaults so indentation never leaks into the shared options instance.
             var opts = new JsonSerializerOptions(DefaultJSONOptions);
             opts.WriteIndented = true;
-            var str = System.Text.Json.JsonSerializer.Serialize<T>(input, options: opts);
-
-            return str;
+            return JsonSerializer.Serialize<T>(input, options: opts);
         }
 
         /// <summary>
@@ -94,10 +90,7 @@ namespace Telreria
 
         public static T Deserialize<T>(string input)
         {
-
-            var data = System.Text.Json.JsonSerializer.Deserialize<T>(input, options: DefaultJSONOptions);
-
-            return data;
+            return JsonSerializer.Deserialize<T>(input, options: DefaultJSONOptions);
         }
     }
 }

@@ -49,10 +49,10 @@ namespace Telreria
 
         public static void SetStringValueFullPath(string category, string name, string value)
         {
-            int slen = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) slen--;
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) topLength--;
 
-            var r = TopRegistryLocation.Substring(0, slen) + (category != "" ? "\\" + category : "");
+            var r = TopRegistryLocation.Substring(0, topLength) + (category != "" ? "\\" + category : "");
 
             Registry.SetValue(r, name, value, RegistryValueKind.String);
         }
@@ -175,8 +175,8 @@ namespace Telreria
         /// </summary>
         public static string GetStringValue(string category, string name, bool search_defaults = false)
         {
-            int slen = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) slen--;
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) topLength--;
 
             var reg = RegistryLocation + (category != "" ? "\\" + category : "");
 
@@ -186,27 +186,26 @@ namespace Telreria
             for (int steps = 0; steps < 10 && result == null && search_defaults; steps++)
             {
                 reg = reg.Substring(0, reg.LastIndexOf("\\"));
-                // slen is the root without its trailing backslash, so the root itself is still
+                // topLength is the root without its trailing backslash, so the root itself is still
                 // searched, but HKLM\SOFTWARE\TelreriaSoftware is not.
-                if (reg.Length < slen)
+                if (reg.Length < topLength)
                 {
                     break;
                 }
                 result = Registry.GetValue(reg, name, null);
             }
 
-            var sret = result != null ? result.ToString() : "";
-            return sret;
+            return result != null ? result.ToString() : "";
         }
 
         public static string GetStringValueFullPath(string category, string name, bool search_defaults = false)
         {
-            int slen = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) slen--;
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) topLength--;
 
             // Ignores the current base category and resolves from the product root, using the same
             // upward search.
-            var reg = TopRegistryLocation.Substring(0, slen) + (category != "" ? "\\" + category : "");
+            var reg = TopRegistryLocation.Substring(0, topLength) + (category != "" ? "\\" + category : "");
 
             var result = Registry.GetValue(reg, name, null);
 
@@ -214,15 +213,14 @@ namespace Telreria
             for (int steps = 0; steps < 10 && result == null && search_defaults; steps++)
             {
                 reg = reg.Substring(0, reg.LastIndexOf("\\"));
-                if (reg.Length < slen)
+                if (reg.Length < topLength)
                 {
                     break;
                 }
                 result = Registry.GetValue(reg, name, null);
             }
 
-            var sret = result != null ? result.ToString() : "";
-            return sret;
+            return result != null ? result.ToString() : "";
         }
 
         public static void SetStringValue(string category, string name, string value)

@@ -104,11 +104,11 @@ namespace Telreria.Shared
                     return true;
                 }
             }
-            catch (Exception xx)
+            catch (Exception ex)
             {
                 // Any failure (connect, timeout, bad JSON) is logged with its full exception text
                 // and reported as false.
-                logger?.Log($" FAIL DUE TO: {xx}" , BasicLogger.LogLevels.Unspecified);
+                logger?.Log($" FAIL DUE TO: {ex}" , BasicLogger.LogLevels.Unspecified);
                 output = default;
                 return false;
             }

@@ -32,9 +32,9 @@ namespace Telreria.WindowsCredentialProvider
 		{
             switch (iconType)
             {
-				case "Icon":
+				case Consts.Branding.Icon:
 					return Icon;
-				case "ElevateIcon":
+				case Consts.Branding.ElevateIcon:
 					return ElevateIcon;
                 default:
 					return null;
@@ -77,10 +77,10 @@ namespace Telreria.WindowsCredentialProvider
 		public static String GetCompanyName() => GetBranding().CompanyName;
 
 		/// <summary>get full path of "icon" file</summary>
-		public static String GetIconFilePath() => GetBranding().PathFor("Icon");
+		public static String GetIconFilePath() => GetBranding().PathFor(Consts.Branding.Icon);
 
         /// <summary>get full path of "elevate icon" file</summary>
-        public static String GetElevateIconFilePath() => GetBranding().PathFor("ElevateIcon");
+        public static String GetElevateIconFilePath() => GetBranding().PathFor(Consts.Branding.ElevateIcon);
 
 
         /// <summary>
