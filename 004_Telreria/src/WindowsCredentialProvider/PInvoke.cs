@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using static Telreria.WindowsCredentialProvider.PInvoke;
 
 namespace Telreria.WindowsCredentialProvider
 {

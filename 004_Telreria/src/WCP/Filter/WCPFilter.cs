@@ -9,15 +9,15 @@ using Telreria.WindowsCredentialProvider;
 namespace Telreria.WCP.Filter
 {
     [ComVisible(true)]
-    [Guid("df9eb5ba-c8f9-4fbb-a553-66fb09f4bc4e")]
+    [Guid(IDs.Filter)]
     [ClassInterface(ClassInterfaceType.None)]
-    [ProgId("TechIDFilter.Windows")]
+    [ProgId(Names.Filter)]
     public class WCPFilter : ICredentialProviderFilter
     {
         /// <summary>
         /// Our own ClassID to properly handle decision in Filter.
         /// </summary>
-        private static readonly Guid DorriRiaClsid = new Guid("df9eb5ba-c8f9-4fbb-a553-66fb09f4bc4d");
+        private static readonly Guid DorriRiaClsid = new Guid(IDs.Elevate);
 
         /// <summary>
         ///  Telreria specific code, used to handle stop and restart of agent to set log level
@@ -25,15 +25,14 @@ namespace Telreria.WCP.Filter
         public static void RetrieveLogLevel()
         {
             // see about a new logging level
-            string ll = LocalDataStore.GetStringValue("LogLevel");
-            int i;
+            string logLevel = LocalDataStore.GetStringValue("LogLevel");
             // Only non-numeric names such as level strings are applied; numeric values and unknown
             // names leave the current level unchanged.
-            if (ll != "" && !int.TryParse(ll, out i))
+            if (logLevel != "" && !int.TryParse(logLevel, out _))
             {
-                BasicLogger.LogLevels new_ll = BasicLogger.LogLevelFromString(ll);
-                if (new_ll != BasicLogger.LogLevels.Unspecified)
-                    BasicLogger.CurrentLogLevel = new_ll;
+                BasicLogger.LogLevels newLogLevel = BasicLogger.LogLevelFromString(logLevel);
+                if (newLogLevel != BasicLogger.LogLevels.Unspecified)
+                    BasicLogger.CurrentLogLevel = newLogLevel;
             }
 
             // These retention and size limits are reset every time the log level is read, which
@@ -75,30 +74,30 @@ namespace Telreria.WCP.Filter
                 {
                     Guid rgclsidProvider = Unsafe.Add(ref rgclsidProviders, i);
 
-                    ref int rgbAllow_ = ref Unsafe.Add(ref rgbAllow, i);
+                    ref int allowProvider = ref Unsafe.Add(ref rgbAllow, i);
 
                     logger.Log($"Looking at {rgclsidProvider}", BasicLogger.LogLevels.Trace);
                     // Each provider is allowed first and then possibly denied, so every entry is
                     // written whether or not it was denied before.
-                    rgbAllow_ = 1; // Allow by default
+                    allowProvider = 1; // Allow by default
 
-                    bool forceAllow = false;
+                    bool isElevationPrompt = false;
                     // The admin-enumerating CredUI prompt is the elevation case, where every tile
                     // except this product's own is hidden.
                     if (cpus == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI && (dwFlags & (uint)WINVISTA_CREDUI_FLAGS.CREDUIWIN_ENUMERATE_ADMINS) > 0)
-                        forceAllow = true;
+                        isElevationPrompt = true;
 
-                    if (forceAllow && rgclsidProvider != DorriRiaClsid)
+                    if (isElevationPrompt && rgclsidProvider != DorriRiaClsid)
                     {
                         logger.Log($"NOT allowing {rgclsidProvider}", BasicLogger.LogLevels.Trace);
-                        rgbAllow_ = 0;
+                        allowProvider = 0;
                     }
 
                     // Outside that prompt, the product's elevation tile is always hidden.
-                    if (rgclsidProvider == DorriRiaClsid && !forceAllow)
+                    if (rgclsidProvider == DorriRiaClsid && !isElevationPrompt)
                     {
-                        logger.Log($"NOT allowing DorriRia", BasicLogger.LogLevels.Trace);
-                        rgbAllow_ = 0;
+                        logger.Log("NOT allowing DorriRia", BasicLogger.LogLevels.Trace);
+                        allowProvider = 0;
                     }
                 }
 
