@@ -9,6 +9,7 @@ using System.ServiceProcess;
 using Telreria;
 using Telreria.Shared.REST;
 using Telreria.Windows;
+using Telreria.WindowsCredentialProvider;
 
 namespace DomainService
 {
@@ -188,26 +189,26 @@ namespace DomainService
                                 // install our local admin safety net (Default Unique User Instance)
                                 // set it to not run
                                 LocalDataStore.ResetBaseCategory();
-                                List<string> value_names2 = LocalDataStore.GetStringValueNames("");
-                                bool isset2 = false;
+                                List<string> elevate_value_names = LocalDataStore.GetStringValueNames("");
+                                bool elevate_isset = false;
                                 // remove values that will exist, but don't mean the options are set
-                                value_names2.Remove("ClientGuid");
-                                value_names2.Remove("Version");
-                                value_names2.Remove("DoNotRun");
+                                elevate_value_names.Remove("ClientGuid");
+                                elevate_value_names.Remove("Version");
+                                elevate_value_names.Remove("DoNotRun");
 
 
-                                if (value_names2.Count == 0)
+                                if (elevate_value_names.Count == 0)
                                 {
-                                    isset2 = true;
+                                    elevate_isset = true;
                                 }
 
 
-                                if (value_names2.Contains("DomainGuid"))
+                                if (elevate_value_names.Contains("DomainGuid"))
                                 {
-                                    isset2 = false;
+                                    elevate_isset = false;
                                 }
 
-                                if (isset2)
+                                if (elevate_isset)
                                 {
                                     LocalDataStore.SetStringValue("DoNotRun", "1");
                                     Log("Default Unique User Instance set to NOT run", BasicLogger.LogLevels.Info);
@@ -437,8 +438,7 @@ namespace DomainService
                                     }
 
                                     Log("Clearing DomainPrivateKey ...", BasicLogger.LogLevels.Info);
-                                    DomainKeyHelper clear_dkh = new DomainKeyHelper();
-                                    clear_dkh.DomainPrivateKey = "";
+                                    new DomainKeyHelper().DomainPrivateKey = "";
 
                                     write_local_datastore = true;
                                 }
@@ -1029,8 +1029,8 @@ namespace DomainService
                                         tuple.Item2 + (converted != "" ? " (" + converted + ")" : ""));
                                 }
 
-                                login_options.Add("Manual provider registered", UACInfo.IsRegisteredWCPClass("manual") ? "yes" : "no");
-                                login_options.Add("Login provider registered", UACInfo.IsRegisteredWCPClass("login") ? "yes" : "no");
+                                login_options.Add("Manual provider registered", UACInfo.IsRegisteredWCPClass(Assemblies.Manual) ? "yes" : "no");
+                                login_options.Add("Login provider registered", UACInfo.IsRegisteredWCPClass(Assemblies.Login) ? "yes" : "no");
 
                                 Dictionary<string, string> elevate_options = new Dictionary<string, string>();
                                 show_json.Add("Options for DorriRia", elevate_options);
@@ -1047,7 +1047,7 @@ namespace DomainService
                                         tuple.Item2 + (converted != "" ? " (" + converted + ")" : ""));
                                 }
 
-                                elevate_options.Add("Elevate provider registered", UACInfo.IsRegisteredWCPClass("elevate") ? "yes" : "no");
+                                elevate_options.Add("Elevate provider registered", UACInfo.IsRegisteredWCPClass(Assemblies.Elevate) ? "yes" : "no");
 
                                 Console.WriteLine(JSON.SerializePretty(show_json));
 
@@ -1363,13 +1363,13 @@ namespace DomainService
                             // earlier.
                             case "donotrun":
                                 LocalDataStore.SetStringValue("DoNotRun", "1");
-                                string curent_category = LocalDataStore.GetBaseCategory();
-                                if (curent_category == "")
+                                string not_run_category = LocalDataStore.GetBaseCategory();
+                                if (not_run_category == "")
                                 {
-                                    curent_category = "Default Unique User";
+                                    not_run_category = "Default Unique User";
                                 }
 
-                                Log("Instance (" + curent_category + ") set to NOT run", BasicLogger.LogLevels.Info);
+                                Log("Instance (" + not_run_category + ") set to NOT run", BasicLogger.LogLevels.Info);
                                 UploadOption("DoNotRun");
                                 write_local_datastore = true;
 
@@ -1378,13 +1378,13 @@ namespace DomainService
                             case "dorun":
                             {
                                 LocalDataStore.SetStringValue("DoNotRun", "0");
-                                string cc = LocalDataStore.GetBaseCategory();
-                                if (cc == "")
+                                string run_category = LocalDataStore.GetBaseCategory();
+                                if (run_category == "")
                                 {
-                                    cc = "Default Unique User";
+                                    run_category = "Default Unique User";
                                 }
 
-                                Log("Instance (" + cc + ") set to run", BasicLogger.LogLevels.Info);
+                                Log("Instance (" + run_category + ") set to run", BasicLogger.LogLevels.Info);
                                 UploadOption("DoNotRun");
 
                                 write_local_datastore = true;
@@ -1446,10 +1446,9 @@ namespace DomainService
                             // "showdomainprivatekey" is not in the exclusion list above, the
                             // command line itself is still logged.
                             case "showdomainprivatekey":
-                                DomainKeyHelper dkh2 = new DomainKeyHelper();
                                 Console.WriteLine("DomainPrivateKey:");
                                 Console.WriteLine("-----");
-                                Console.WriteLine(dkh2.DomainPrivateKey);
+                                Console.WriteLine(new DomainKeyHelper().DomainPrivateKey);
                                 Console.WriteLine("-----");
                                 break;
 
@@ -1464,8 +1463,7 @@ namespace DomainService
                                 string security_key_string = args[++i];
 
                                 Log("Setting DomainPrivateKey ...", BasicLogger.LogLevels.Info);
-                                DomainKeyHelper dkh = new DomainKeyHelper();
-                                dkh.DomainPrivateKey = security_key_string;
+                                new DomainKeyHelper().DomainPrivateKey = security_key_string;
 
                                 break;
 
@@ -1601,33 +1599,31 @@ namespace DomainService
                                 Console.WriteLine("sysprep for default DomainService");
 
                                 LocalDataStore.RemoveStringValue("DomainGuid");
-                                DomainKeyHelper dkh3 = new DomainKeyHelper();
-                                dkh3.DomainPrivateKey = "";
+                                new DomainKeyHelper().DomainPrivateKey = "";
 
                                 Console.WriteLine("End Instance sysprep");
                                 Console.WriteLine("");
 
                                 LocalDataStore.SetBaseCategory("DomainService");
-                                List<string> instances2 = LocalDataStore.GetCategories("");
-                                instances2.Sort();
+                                List<string> sysprep_instances = LocalDataStore.GetCategories("");
+                                sysprep_instances.Sort();
 
-                                foreach (string instance in instances2)
+                                foreach (string instance in sysprep_instances)
                                 {
                                     Console.WriteLine("sysprep for DomainService Instance: " + instance);
                                     LocalDataStore.SetBaseCategory("DomainService\\" + instance);
 
                                     LocalDataStore.RemoveStringValue("DomainGuid");
-                                    DomainKeyHelper dkh4 = new DomainKeyHelper();
-                                    dkh4.DomainPrivateKey = "";
+                                    new DomainKeyHelper().DomainPrivateKey = "";
 
                                     Console.WriteLine("End Instance sysprep");
                                     Console.WriteLine("");
                                 }
 
                                 LocalDataStore.SetBaseCategory("SharedUser");
-                                List<string> shared_users2 = LocalDataStore.GetCategories("");
-                                shared_users2.Sort();
-                                foreach (string shared_user in shared_users2)
+                                List<string> sysprep_shared_users = LocalDataStore.GetCategories("");
+                                sysprep_shared_users.Sort();
+                                foreach (string shared_user in sysprep_shared_users)
                                 {
                                     Console.WriteLine("sysprep for SharedUser: " + shared_user);
                                     LocalDataStore.SetBaseCategory("SharedUser\\" + shared_user);
@@ -1635,8 +1631,7 @@ namespace DomainService
                                     LocalDataStore.RemoveStringValue("ExistanceConfirmed");
 
                                     LocalDataStore.RemoveStringValue("DomainGuid");
-                                    DomainKeyHelper dkh5 = new DomainKeyHelper();
-                                    dkh5.DomainPrivateKey = "";
+                                    new DomainKeyHelper().DomainPrivateKey = "";
 
                                     Console.WriteLine("End SharedUser sysprep");
                                     Console.WriteLine("");
@@ -2043,7 +2038,7 @@ namespace DomainService
 
             try
             {
-                if (!UACInfo.RegisterWCP(false, "login"))
+                if (!UACInfo.RegisterWCP(false, Assemblies.Login))
                 {
                     Log("Agent failed to unregister login DLL.", BasicLogger.LogLevels.Info);
                 }
@@ -2054,7 +2049,7 @@ namespace DomainService
 
             try
             {
-                if (!UACInfo.RegisterWCP(false, "elevate"))
+                if (!UACInfo.RegisterWCP(false, Assemblies.Elevate))
                 {
                     Log("Agent failed to unregister elevate DLL.", BasicLogger.LogLevels.Info);
                 }
@@ -2065,7 +2060,7 @@ namespace DomainService
             
             try
             {
-                if (!UACInfo.RegisterWCP(false, "manual"))
+                if (!UACInfo.RegisterWCP(false, Assemblies.Manual))
                 {
                     Log("Agent failed to unregister manual DLL.", BasicLogger.LogLevels.Info);
                 }
@@ -2076,7 +2071,7 @@ namespace DomainService
 
             try
             {
-                if (!UACInfo.RegisterWCP(false, "filter"))
+                if (!UACInfo.RegisterWCP(false, Assemblies.Filter))
                 {
                     Log("Agent failed to unregister filter DLL.", BasicLogger.LogLevels.Info);
                 }
@@ -2197,9 +2192,9 @@ namespace DomainService
             LocalDataStore.SetBaseCategory("SharedUser");
             List<string> shared_users = LocalDataStore.GetCategories("");
             shared_users.Sort();
-            foreach (string usernamei in shared_users)
+            foreach (string shared_user in shared_users)
             {
-                LocalDataStore.SetBaseCategory("SharedUser\\" + usernamei);
+                LocalDataStore.SetBaseCategory("SharedUser\\" + shared_user);
                 LocalDataStore.RemoveStringValue("LastUpdateRunTime");
                 LocalDataStore.RemoveStringValue("LastCheckRunTime");
             }
@@ -2227,15 +2222,15 @@ namespace DomainService
             }
 
             int dot_index = name.IndexOf('.');
-            string category = name;
-            string sub_category = "";
+            string value_name = name;
+            string category = "";
             if (dot_index > 0)
             {
-                sub_category = name.Substring(0, dot_index);
-                category = name.Substring(dot_index + 1);
+                category = name.Substring(0, dot_index);
+                value_name = name.Substring(dot_index + 1);
             }
 
-            var value = LocalDataStore.GetStringValue(sub_category, category, false);
+            var value = LocalDataStore.GetStringValue(category, value_name, false);
 
             TechIDHost techidHost = ServiceTechIDAgent.BuildTechIDHost();
 

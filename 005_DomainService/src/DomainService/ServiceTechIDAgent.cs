@@ -55,8 +55,8 @@ namespace DomainService
         {
             switch (request)
             {
-                case "CompanyName": return Branding.GetCompanyName() ?? "";
-                case "ElevateIcon": return Branding.GetElevateIconFilePath() ?? "";
+                case Consts.Branding.CompanyName: return Branding.GetCompanyName() ?? "";
+                case Consts.Branding.ElevateIcon: return Branding.GetElevateIconFilePath() ?? "";
                 default: return "";
             }
         }
@@ -109,10 +109,10 @@ namespace DomainService
         /// <summary>Applies a stored LogLevel name at once; numbers and unknown names are ignored.</summary>
         public static void RetrieveLogLevel()
         {
-            string ll = LocalDataStore.GetStringValue("LogLevel");
-            if (ll != "" && !int.TryParse(ll, out _))
+            string logLevel = LocalDataStore.GetStringValue("LogLevel");
+            if (logLevel != "" && !int.TryParse(logLevel, out _))
             {
-                BasicLogger.LogLevels level = BasicLogger.LogLevelFromString(ll);
+                BasicLogger.LogLevels level = BasicLogger.LogLevelFromString(logLevel);
                 if (level != BasicLogger.LogLevels.Unspecified)
                     BasicLogger.CurrentLogLevel = level;
             }

@@ -73,10 +73,10 @@ namespace Telreria
             foreach (char c in username)
             {
                 var valid = false;
-                if (char.IsDigit(c) == true)
+                if (char.IsDigit(c))
                     valid = true;
 
-                if (char.IsLetter(c) == true)
+                if (char.IsLetter(c))
                     valid = true;
 
                 if (c == '.')
@@ -85,7 +85,7 @@ namespace Telreria
                 if (c == '_')
                     valid = true;
 
-                if (valid == false)
+                if (!valid)
                     return false;
             }
 
