@@ -15,7 +15,7 @@ namespace Telreria.WindowsCredentialProvider
             Log = log;
         }
 
-        public System.Guid clsid;
+        public Guid clsid;
         public PInvoke.LUID lockedUserLuid;
         public _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario;
         public string username = "";
@@ -53,7 +53,7 @@ namespace Telreria.WindowsCredentialProvider
                 {
                     ppszOptionalStatusText = "Username is required";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                    return unchecked((int)0x80070057);
+                    return HResultValues.E_INVALIDARG;
                 }
 
                 uint authPackage;
@@ -96,7 +96,7 @@ namespace Telreria.WindowsCredentialProvider
                     ppszOptionalStatusText = "Failed to pack credentials";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_NO_CREDENTIAL_FINISHED;
-                    return unchecked((int)0x80004005);
+                    return HResultValues.E_FAIL;
                 }
 
                 // These fields are filled only after a non-zero buffer exists, so a failure never
@@ -109,7 +109,7 @@ namespace Telreria.WindowsCredentialProvider
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                 Log.Log($"GetSerialization succeeded: bufferSize={cbPack}",
                     BasicLogger.LogLevels.Unspecified);
-                return 0;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ namespace Telreria.WindowsCredentialProvider
                 ppszOptionalStatusText = "Unexpected error during serialization";
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_NO_CREDENTIAL_FINISHED;
-                return unchecked((int)0x80004005);
+                return HResultValues.E_FAIL;
             }
         }
 
@@ -320,7 +320,7 @@ namespace Telreria.WindowsCredentialProvider
                 Log.Log("GetUserSid: no username set", BasicLogger.LogLevels.Unspecified);
                 // An empty username gives a failure code that differs from the one returned when
                 // lookup simply finds nothing.
-                return unchecked((int)0x8000FFFF);
+                return HResultValues.E_UNEXPECTED;
             }
 
             Log.Log($"GetUserSid: resolving SID for {username}",
@@ -332,7 +332,7 @@ namespace Telreria.WindowsCredentialProvider
             {
                 Log.Log($"GetUserSid: resolved via LookupAccountName: {sid}",
                     BasicLogger.LogLevels.Unspecified);
-                return 0; // S_OK
+                return HResultValues.S_OK;
             }
 
             // Option B: resolve from ProfileList registry by folder match
@@ -341,13 +341,13 @@ namespace Telreria.WindowsCredentialProvider
             {
                 Log.Log($"GetUserSid: resolved via ProfileList: {sid}",
                     BasicLogger.LogLevels.Unspecified);
-                return 0;
+                return HResultValues.S_OK;
             }
 
             // Both methods failed
             Log.Log($"GetUserSid: could not resolve SID for {username} — returning E_NOTIMPL",
                 BasicLogger.LogLevels.Unspecified);
-            return unchecked((int)0x80004001); // E_NOTIMPL
+            return HResultValues.E_NOTIMPL;
         }
 
         // Option A: Use LookupAccountName + ConvertSidToStringSid
@@ -428,7 +428,7 @@ namespace Telreria.WindowsCredentialProvider
         {
             try
             {
-                using (var profileList = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                using (var profileList = Registry.LocalMachine.OpenSubKey(
                     @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
                 {
                     if (profileList == null) return null;

@@ -152,13 +152,13 @@ namespace Telreria.WindowsCredentialProvider
                 InitUnicodeString(password, out usPass);
 
                 // 2) Fill the KERB_INTERACTIVE_UNLOCK_LOGON header (buffer pointers currently point to the original allocations)
-                KERB_INTERACTIVE_UNLOCK_LOGON kiul = new KERB_INTERACTIVE_UNLOCK_LOGON();
-                kiul.Logon = new KERB_INTERACTIVE_LOGON();
-                kiul.Logon.MessageType = KERB_LOGON_SUBMIT_TYPE.KerbWorkstationUnlockLogon;
-                kiul.Logon.LogonDomainName = usDomain;
-                kiul.Logon.UserName = usUser;
-                kiul.Logon.Password = usPass;
-                kiul.LogonId = logonId;
+                KERB_INTERACTIVE_UNLOCK_LOGON unlockLogon = new KERB_INTERACTIVE_UNLOCK_LOGON();
+                unlockLogon.Logon = new KERB_INTERACTIVE_LOGON();
+                unlockLogon.Logon.MessageType = KERB_LOGON_SUBMIT_TYPE.KerbWorkstationUnlockLogon;
+                unlockLogon.Logon.LogonDomainName = usDomain;
+                unlockLogon.Logon.UserName = usUser;
+                unlockLogon.Logon.Password = usPass;
+                unlockLogon.LogonId = logonId;
 
                 int headerSize = Marshal.SizeOf(typeof(KERB_INTERACTIVE_UNLOCK_LOGON));
 
@@ -168,30 +168,30 @@ namespace Telreria.WindowsCredentialProvider
 
                 for (int i = 0; i < totalNeeded; ++i) Marshal.WriteByte(p, i, 0);
 
-                Marshal.StructureToPtr(kiul, p, false);
+                Marshal.StructureToPtr(unlockLogon, p, false);
 
                 IntPtr cursor = IntPtr.Add(p, headerSize);
 
-                KERB_INTERACTIVE_UNLOCK_LOGON tmp = (KERB_INTERACTIVE_UNLOCK_LOGON)Marshal.PtrToStructure(p, typeof(KERB_INTERACTIVE_UNLOCK_LOGON));
+                KERB_INTERACTIVE_UNLOCK_LOGON header = (KERB_INTERACTIVE_UNLOCK_LOGON)Marshal.PtrToStructure(p, typeof(KERB_INTERACTIVE_UNLOCK_LOGON));
 
                 CopyUnicodeStringBytes(usDomain, cursor);
-                tmp.Logon.LogonDomainName.Length = usDomain.Length;
-                tmp.Logon.LogonDomainName.MaximumLength = usDomain.Length;
-                tmp.Logon.LogonDomainName.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
+                header.Logon.LogonDomainName.Length = usDomain.Length;
+                header.Logon.LogonDomainName.MaximumLength = usDomain.Length;
+                header.Logon.LogonDomainName.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
                 cursor = IntPtr.Add(cursor, usDomain.Length);
 
                 CopyUnicodeStringBytes(usUser, cursor);
-                tmp.Logon.UserName.Length = usUser.Length;
-                tmp.Logon.UserName.MaximumLength = usUser.Length;
-                tmp.Logon.UserName.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
+                header.Logon.UserName.Length = usUser.Length;
+                header.Logon.UserName.MaximumLength = usUser.Length;
+                header.Logon.UserName.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
                 cursor = IntPtr.Add(cursor, usUser.Length);
 
                 CopyUnicodeStringBytes(usPass, cursor);
-                tmp.Logon.Password.Length = usPass.Length;
-                tmp.Logon.Password.MaximumLength = usPass.Length;
-                tmp.Logon.Password.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
+                header.Logon.Password.Length = usPass.Length;
+                header.Logon.Password.MaximumLength = usPass.Length;
+                header.Logon.Password.Buffer = new IntPtr(cursor.ToInt64() - p.ToInt64()); // offset from start of p
 
-                Marshal.StructureToPtr(tmp, p, false);
+                Marshal.StructureToPtr(header, p, false);
 
                 cb = (uint)totalNeeded;
                 return p;
@@ -217,7 +217,7 @@ namespace Telreria.WindowsCredentialProvider
             out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
         {
             Log.LogMethodCall(BasicLogger.LogLevels.Trace);
-            string domain = accountType == "AzureAD" || accountType == "SharedAzureAD" ? "azuread" : Environment.MachineName;
+            string domain = accountType == Consts.AccountType.AzureAD || accountType == Consts.AccountType.SharedAzureAD ? "azuread" : Environment.MachineName;
 
             Log.LogParameter("domain", domain, BasicLogger.LogLevels.Trace);
             uint authPackage;
@@ -233,27 +233,25 @@ namespace Telreria.WindowsCredentialProvider
             domain = "";
 
 
-            LUID luid2 = GetCurrentSessionLogonIdOrDefault(username, domain);
-            Log.Log($"luid {luid2.HighPart}:{luid2.LowPart}");
+            LUID userLuid = GetCurrentSessionLogonIdOrDefault(username, domain);
+            Log.Log($"luid {userLuid.HighPart}:{userLuid.LowPart}");
 
             uint cb;
-            var packedPtr = PackKerbInteractiveUnlockLogon(domain, username, password, luid2, out cb);
+            var packedPtr = PackKerbInteractiveUnlockLogon(domain, username, password, userLuid, out cb);
 
             // serialized credential
-            var cpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION
+            pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION
             {
                 clsidCredentialProvider = clsid,
                 ulAuthenticationPackage = authPackage,
                 rgbSerialization = packedPtr,
                 cbSerialization = cb
             };
-
-            pcpcs = cpcs;
             pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
             ppszOptionalStatusText = string.Empty;
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
 
-            return 0;
+            return HResultValues.S_OK;
         }
 
         public int PackLoginCreds(
@@ -277,14 +275,14 @@ namespace Telreria.WindowsCredentialProvider
             {
                 switch (accountType)
                 {
-                    case "AzureAD":
-                    case "SharedAzureAD":
+                    case Consts.AccountType.AzureAD:
+                    case Consts.AccountType.SharedAzureAD:
                         login = @"azuread\" + username;
                         break;
-                    case "LocalMachine":
-                    case "SharedLocalMachine":
-                    case "Domain":
-                    case "SharedDomain":
+                    case Consts.AccountType.LocalMachine:
+                    case Consts.AccountType.SharedLocalMachine:
+                    case Consts.AccountType.Domain:
+                    case Consts.AccountType.SharedDomain:
                         if (username.Contains("@"))
                         {
                             login = username;
@@ -310,7 +308,6 @@ namespace Telreria.WindowsCredentialProvider
             pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
             int pcbPackedCredentials = 0;
             const int CRED_PACK_PROTECTED_CREDENTIALS = 0x00000001;
-            const int E_FAIL = unchecked((int)0x80004005);
             bool pack_result = PInvoke.CredPackAuthenticationBuffer(CRED_PACK_PROTECTED_CREDENTIALS, login, password, IntPtr.Zero, ref pcbPackedCredentials);
             int win32Error = Marshal.GetLastWin32Error();
 
@@ -327,7 +324,7 @@ namespace Telreria.WindowsCredentialProvider
                         win32Error = Marshal.GetLastWin32Error();
                         ppszOptionalStatusText = $"CredPackAuthenticationBuffer(pack) failed. Win32={win32Error}";
                         pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                        return E_FAIL;
+                        return HResultValues.E_FAIL;
                     }
 
                     ppszOptionalStatusText = string.Empty;
@@ -357,10 +354,10 @@ namespace Telreria.WindowsCredentialProvider
             {
                 ppszOptionalStatusText = $"CredPackAuthenticationBuffer(size query) failed. Win32={win32Error}";
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                return E_FAIL;
+                return HResultValues.E_FAIL;
             }
 
-            return 0;
+            return HResultValues.S_OK;
 
         }
 
