@@ -103,8 +103,8 @@ namespace Telreria
 			/// </summary>
 			public override bool Equals(object obj)
 			{
-				if (obj is TechGroup tng)
-					return TechGroupId == tng.TechGroupId;
+				if (obj is TechGroup other)
+					return TechGroupId == other.TechGroupId;
 				return base.Equals(obj);
 			}
 			/// <summary>
@@ -127,8 +127,8 @@ namespace Telreria
 			/// </summary>
 			public override bool Equals(object obj)
 			{
-				if (obj is DomainGroup dmg)
-					return DomainGroupId == dmg.DomainGroupId;
+				if (obj is DomainGroup other)
+					return DomainGroupId == other.DomainGroupId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return DomainGroupId; }
@@ -158,8 +158,8 @@ namespace Telreria
 				: "Unknown";
 			public override bool Equals(object obj)
 			{
-				if (obj is Right dmg)
-					return RightId == dmg.RightId;
+				if (obj is Right other)
+					return RightId == other.RightId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return RightId; }
@@ -174,8 +174,8 @@ namespace Telreria
 			public bool UsedInTriplet;
 			public override bool Equals(object obj)
 			{
-				if (obj is RightGroup dmg)
-					return RightGroupId == dmg.RightGroupId;
+				if (obj is RightGroup other)
+					return RightGroupId == other.RightGroupId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return RightGroupId; }
@@ -207,8 +207,8 @@ namespace Telreria
 			}
 			public override bool Equals(object obj)
 			{
-				if (obj is Tech dmg)
-					return TechId == dmg.TechId;
+				if (obj is Tech other)
+					return TechId == other.TechId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return TechId; }
@@ -364,8 +364,8 @@ namespace Telreria
 			/// </summary>
 			public override bool Equals(object obj)
 			{
-				if (obj is Domain dmg)
-					return DomainId == dmg.DomainId;
+				if (obj is Domain other)
+					return DomainId == other.DomainId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return DomainId; }
@@ -465,9 +465,8 @@ namespace Telreria
 					// A null Status makes Deserialize throw ArgumentNullException. The catch below
 					// absorbs that, and the method then returns the null Status.
 					var json = System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(data.Status);
-					System.Text.Json.JsonElement oresult;
-					if (json.TryGetProperty("HumanReadable", out oresult))
-						return oresult.GetString();
+					if (json.TryGetProperty("HumanReadable", out var humanReadable))
+						return humanReadable.GetString();
 				}
 				catch (Exception)
 				{ }
@@ -528,8 +527,8 @@ namespace Telreria
 			/// </summary>
 			public override bool Equals(object obj)
 			{
-				if (obj is TechGroupRightGroupDomainGroup dmg)
-					return TechGroupRightGroupDomainGroupId == dmg.TechGroupRightGroupDomainGroupId;
+				if (obj is TechGroupRightGroupDomainGroup other)
+					return TechGroupRightGroupDomainGroupId == other.TechGroupRightGroupDomainGroupId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return TechGroupRightGroupDomainGroupId; }
@@ -1061,8 +1060,8 @@ namespace Telreria
 			/// </summary>
 			public override bool Equals(object obj)
 			{
-				if (obj is ElevateTechGroupDomainGroup dmg)
-					return ElevateTechGroupDomainGroupId == dmg.ElevateTechGroupDomainGroupId;
+				if (obj is ElevateTechGroupDomainGroup other)
+					return ElevateTechGroupDomainGroupId == other.ElevateTechGroupDomainGroupId;
 				return base.Equals(obj);
 			}
 			public override int GetHashCode() { return ElevateTechGroupDomainGroupId; }

@@ -112,7 +112,7 @@ namespace ZenleZo.EntraID.Installer
                         Console.WriteLine(Telreria.Consts.BaseVersionString);
                         return;
                     }
-                    else if (arg.ToLower() == "gcc" || arg.ToLower() == "-gcc" || arg.ToLower() == "--gcc")
+                    else if (arg == "gcc" || arg == "-gcc" || arg == "--gcc")
                     {
                         AzureGovernment = true;
                         AzureURLBase = "https://graph.microsoft.us/";
@@ -120,7 +120,7 @@ namespace ZenleZo.EntraID.Installer
                     }
                     else
                     {
-                        Console.WriteLine($"Unknown argument " + args[i]);
+                        Console.WriteLine("Unknown argument " + args[i]);
                         return;
                     }
                 }
@@ -192,12 +192,12 @@ namespace ZenleZo.EntraID.Installer
                 {
                     // The CLI cloud must be set before login so tokens come from the matching
                     // government or commercial endpoints.
-                    await RunAzCmd($"cloud set --name AzureUSGovernment");
+                    await RunAzCmd("cloud set --name AzureUSGovernment");
                     Console.WriteLine("Using GCC/GCC-High Azure");
                 }
                 else
                 {
-                    await RunAzCmd($"cloud set --name AzureCloud");
+                    await RunAzCmd("cloud set --name AzureCloud");
                     Console.WriteLine("Using Commercial Azure");
                 }
 
@@ -208,8 +208,8 @@ namespace ZenleZo.EntraID.Installer
                     Console.WriteLine("No Azure Base Agent installed for " + (AzureGovernment ? "GCC" : "Commercial") + ". Do the Base install for that first.");
                     return;
                 }
-                var paprsa = new Telreria.RSA();
-                paprsa.PublicKey = PrimaryPublicKey;
+                var primaryRsa = new Telreria.RSA();
+                primaryRsa.PublicKey = PrimaryPublicKey;
 
                 Console.WriteLine($"If you are seeing too many \"logging out of ...\" lines and the next operation is taking too long, then you can delete (or rename) {Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)}\\.azure");
                 // Each subscription from "account list" is visited to clear cached CLI sessions. A
@@ -231,7 +231,7 @@ namespace ZenleZo.EntraID.Installer
                 // Two tokens are needed: Graph for the app registration and ARM for reading the
                 // Function App settings. The order matters because the ARM token relies on the
                 // login made while getting the Graph token.
-                AzureARMToken = await GetAccessTokenFromAzureCLI2();
+                AzureARMToken = await GetARMAccessTokenFromAzureCLI();
                 if (String.IsNullOrEmpty(AzureToken))
                 {
                     Console.WriteLine("Error: No Azure Token. \"az login\" failed in some way.");
@@ -257,7 +257,7 @@ namespace ZenleZo.EntraID.Installer
                         Console.WriteLine("There appears to be an existing legacy TechIDAgent installation named (" + ResourceGroup.ResourceGroupName + ") or a Base install.");
                         if ("y" == AskYNQuestion("Is it a legacy installation you want to convert it to a linked installation or a Base installation you want to also be a linked installation", "y"))
                         {
-                            await ConvertToSecondary(paprsa, techIDHost, ResourceGroup);
+                            await ConvertToSecondary(primaryRsa, techIDHost, ResourceGroup);
                             // Only the first resource group the user agrees to convert is handled,
                             // and the run ends after that.
                             return;
@@ -278,7 +278,7 @@ namespace ZenleZo.EntraID.Installer
 
                 if ("y" == AskYNQuestion("Do you want to install a new TechIDAgent.EntraID linked installation", "y"))
                 {
-                    await InstallSecondary(paprsa, techIDHost);
+                    await InstallSecondary(primaryRsa, techIDHost);
                     return;
                 }
 
@@ -301,7 +301,7 @@ namespace ZenleZo.EntraID.Installer
         /// settings are copied to the service, a new app registration is created, and the call URL
         /// is switched to the primary agent.
         /// </summary>
-        public static async Task ConvertToSecondary(Telreria.RSA paprsa, TechIDHost techIDHost, ResourceGroupSearch.Data ResourceGroup)
+        public static async Task ConvertToSecondary(Telreria.RSA primaryRsa, TechIDHost techIDHost, ResourceGroupSearch.Data ResourceGroup)
         {
             var domainrsa = new Telreria.RSA();
             domainrsa.CreateKey(2048);
@@ -328,9 +328,9 @@ namespace ZenleZo.EntraID.Installer
             {
                 Headers = { Authorization = new AuthenticationHeaderValue("Bearer", AzureARMToken) }
             };
-            using (var httpClient2 = new HttpClient())
+            using (var httpClient = new HttpClient())
             {
-                var response_update = await httpClient2.SendAsync(request_update);
+                var response_update = await httpClient.SendAsync(request_update);
 
                 response_update.EnsureSuccessStatusCode();
                 var jsonResponse_update = await response_update.Content.ReadAsStringAsync();
@@ -383,7 +383,7 @@ namespace ZenleZo.EntraID.Installer
                     domainrsa.PrivateKey = temprsa.PrivateKey;
                     techIDHost.DomainPrivateKey = temprsa.PrivateKey;
                     Console.WriteLine("Posting : ZenleZo.DomainPrivateKey = <hidden>");
-                    PostOption(techIDHost, "enc.DomainPrivateKey", paprsa.EncryptS(Convert.ToBase64String(Encoding.UTF8.GetBytes(temprsa.PrivateKey))));
+                    PostOption(techIDHost, "enc.DomainPrivateKey", primaryRsa.EncryptS(Convert.ToBase64String(Encoding.UTF8.GetBytes(temprsa.PrivateKey))));
                     Console.WriteLine("DomainPrivateKey generated.");
                 }
 
@@ -400,7 +400,7 @@ namespace ZenleZo.EntraID.Installer
                             Console.WriteLine("Posting : " + key + " = <hidden>");
                             // The raw setting value is already Base64, so it is encrypted as is.
                             // This keeps it in the same form as the generated-key path.
-                            PostOption(techIDHost, "enc.DomainPrivateKey", paprsa.EncryptS(value));
+                            PostOption(techIDHost, "enc.DomainPrivateKey", primaryRsa.EncryptS(value));
                             continue;
                         }
                         // DomainGuid, CallURL and ClientGuid are skipped because this installer
@@ -431,11 +431,11 @@ namespace ZenleZo.EntraID.Installer
                 var results_update = await AzureAppRegistration.CreateAzureApplicationAsync(graphClient_update, "ZenleZo.EntraID.Secondary");
                 await AzureAppRegistration.AssignGlobalAdministratorRoleAsync(graphClient_update, results_update["Service principal ID"]);
 
-                PostOption(techIDHost, "enc.ClientId", paprsa.EncryptS(results_update["Application (client) ID"]));
-                PostOption(techIDHost, "enc.ServicePrincipalId", paprsa.EncryptS(results_update["Service principal ID"]));
-                PostOption(techIDHost, "enc.ClientSecret", paprsa.EncryptS(results_update["Client secret"]));
-                PostOption(techIDHost, "enc.TenantId", paprsa.EncryptS(TenantID_update));
-                PostOption(techIDHost, "enc.ClientSecretEndDateTime", paprsa.EncryptS(results_update["EndDateTime"]));
+                PostOption(techIDHost, "enc.ClientId", primaryRsa.EncryptS(results_update["Application (client) ID"]));
+                PostOption(techIDHost, "enc.ServicePrincipalId", primaryRsa.EncryptS(results_update["Service principal ID"]));
+                PostOption(techIDHost, "enc.ClientSecret", primaryRsa.EncryptS(results_update["Client secret"]));
+                PostOption(techIDHost, "enc.TenantId", primaryRsa.EncryptS(TenantID_update));
+                PostOption(techIDHost, "enc.ClientSecretEndDateTime", primaryRsa.EncryptS(results_update["EndDateTime"]));
                 if (AzureGovernment)
                 {
                     PostOption(techIDHost, "AzureGraphCloud", "usgov");
@@ -464,7 +464,7 @@ namespace ZenleZo.EntraID.Installer
             }
         }
         
-        public static async Task InstallSecondary(Telreria.RSA paprsa, TechIDHost techIDHost)
+        public static async Task InstallSecondary(Telreria.RSA primaryRsa, TechIDHost techIDHost)
         {
             if (!InstanceNameSet)
             {
@@ -576,14 +576,14 @@ namespace ZenleZo.EntraID.Installer
             
             PostOption(techIDHost, "DomainName", DomainName ?? "");
             PostOption(techIDHost, "InstanceName", InstanceName ?? "");
-            PostOption(techIDHost, "enc.ClientId", paprsa.EncryptS(results["Application (client) ID"]));
-            PostOption(techIDHost, "enc.ServicePrincipalId", paprsa.EncryptS(results["Service principal ID"]));
-            PostOption(techIDHost, "enc.ClientSecret", paprsa.EncryptS(results["Client secret"]));
+            PostOption(techIDHost, "enc.ClientId", primaryRsa.EncryptS(results["Application (client) ID"]));
+            PostOption(techIDHost, "enc.ServicePrincipalId", primaryRsa.EncryptS(results["Service principal ID"]));
+            PostOption(techIDHost, "enc.ClientSecret", primaryRsa.EncryptS(results["Client secret"]));
             // The domain private key is Base64-wrapped before encryption. This matches the
             // Function App setting format, which ConvertToSecondary decodes from Base64.
             var privatekey = Convert.ToBase64String(Encoding.UTF8.GetBytes(domainrsa.PrivateKey));
-            PostOption(techIDHost, "enc.DomainPrivateKey", paprsa.EncryptS(privatekey));
-            PostOption(techIDHost, "enc.TenantId", paprsa.EncryptS(TenantID));
+            PostOption(techIDHost, "enc.DomainPrivateKey", primaryRsa.EncryptS(privatekey));
+            PostOption(techIDHost, "enc.TenantId", primaryRsa.EncryptS(TenantID));
             PostOption(techIDHost, "ClientGuid", ClientGuid);
             PostOption(techIDHost, "CentralHostAddress", techIDHost.BaseAddress?.ToString() ?? "");
             PostOption(techIDHost, "DomainGuid", DomainGuid);
@@ -709,7 +709,7 @@ namespace ZenleZo.EntraID.Installer
         /// This fetches a second token, for ARM rather than Graph. It reuses the CLI sign-in done
         /// by GetAccessTokenFromAzureCLI, so it must run after that method.
         /// </summary>
-        private static async Task<string> GetAccessTokenFromAzureCLI2()
+        private static async Task<string> GetARMAccessTokenFromAzureCLI()
         {
             var credential = new AzureCliCredential();
             var tokenRequestContext = new TokenRequestContext(new[] { AzureARMURLBase + ".default" });
@@ -739,7 +739,7 @@ namespace ZenleZo.EntraID.Installer
         {
             string azPath = LocateAzExecutable();
 
-            using (var Process = new System.Diagnostics.Process
+            using (var process = new System.Diagnostics.Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -752,12 +752,12 @@ namespace ZenleZo.EntraID.Installer
                 }
             })
             {
-                Process.Start();
+                process.Start();
 
                 // Standard output is read to the end before WaitForExit. Waiting first could block
                 // forever once the redirected pipe buffer fills.
-                var text = await Process.StandardOutput.ReadToEndAsync();
-                Process.WaitForExit();
+                var text = await process.StandardOutput.ReadToEndAsync();
+                process.WaitForExit();
                 return text;
             }
         }
