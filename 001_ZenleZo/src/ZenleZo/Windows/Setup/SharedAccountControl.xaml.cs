@@ -30,7 +30,7 @@ namespace ZenleZo.Windows.Setup
             SharedUserActive.SetDependency(AccountUsername, true);
             // This only fails when the category is on and no username is set. A disabled shared
             // account always validates.
-            SharedUserActive.PropertyChanged += RequiredValidation(() => !SharedUserActive.IsSet || AccountUsername.IsSet, $"Shared Account requires a valid username.");
+            SharedUserActive.PropertyChanged += RequiredValidation(() => !SharedUserActive.IsSet || AccountUsername.IsSet, "Shared Account requires a valid username.");
         }
 
         protected override CategoryToggleOption CategoryToggle => SharedUserActive;
