@@ -216,7 +216,7 @@ namespace DomainService.Shared.WCP
 
                 // The parent id is the one recorded at creation; that process may have exited and
                 // the id may have been reused.
-                return ((IntPtr)pbi.InheritedFromUniqueProcessId).ToInt32();
+                return pbi.InheritedFromUniqueProcessId.ToInt32();
             }
             catch
             {
