@@ -40,8 +40,8 @@ namespace Telreria
         }
         public static void SetStringValueFullPath(string category, string name, string value)
         {
-            int indexashigh = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) { indexashigh--; }
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) { topLength--; }
             Registry.SetValue(TopRegistryLocation + (category != "" ? "\\" + category : ""), name, value, RegistryValueKind.String);
         }
         public static int GetIntValue(string name)
@@ -124,8 +124,8 @@ namespace Telreria
         /// <param name="category">A string to use when settings a value nested under a sub category within this path</param>
         public static string GetStringValue(string category, string name, bool search_defaults = false)
         {
-            int indexashigh = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) { indexashigh--; }
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) { topLength--; }
             var path = RegistryLocation + (category != "" ? "\\" + category : "");
 
             var value = Registry.GetValue(path, name, null);
@@ -134,7 +134,7 @@ namespace Telreria
             while (((iter < 10) && value == null) && search_defaults)
             {
                 path = path.Substring(0, path.LastIndexOf("\\"));
-                if (path.Length < indexashigh) { break; }
+                if (path.Length < topLength) { break; }
                 value = Registry.GetValue(path, name, null);
                 iter++;
             }
@@ -146,8 +146,8 @@ namespace Telreria
         }
         public static string GetStringValueFullPath(string category, string name, bool search_defaults = false)
         {
-            int indexashigh = TopRegistryLocation.Length;
-            if (TopRegistryLocation.EndsWith("\\")) { indexashigh--; }
+            int topLength = TopRegistryLocation.Length;
+            if (TopRegistryLocation.EndsWith("\\")) { topLength--; }
             var path = TopRegistryLocation + (category != "" ? "\\" + category : "");
 
             var value = Registry.GetValue(path, name, null);
@@ -156,7 +156,7 @@ namespace Telreria
             while (((iter < 10) && value == null) && search_defaults)
             {
                 path = path.Substring(0, path.LastIndexOf("\\"));
-                if (path.Length < indexashigh) { break; }
+                if (path.Length < topLength) { break; }
                 value = Registry.GetValue(path, name, null);
                 iter++;
             }
