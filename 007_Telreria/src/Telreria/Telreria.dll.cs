@@ -397,11 +397,11 @@ internal class LocalDataStore
 
     public static System.DateTime GetDateTimeValue(string name)
     {
-        var timedat = GetStringValue(name);
+        var storedTime = GetStringValue(name);
 
         // Values are stored as FILETIME ticks in decimal text. A missing or non-numeric value maps
         // to DateTime.MinValue.
-        if (timedat != null && timedat != "" && long.TryParse(timedat, out var time))
+        if (storedTime != null && storedTime != "" && long.TryParse(storedTime, out var time))
         {
             return System.DateTime.FromFileTime(time);
         }
